@@ -233,6 +233,7 @@ namespace EvvoVo.Core.Composites
             // Fibre mass and psi. Annex C.8.2.2: psi = dry fibre mass / total
             // areal weight. Over a whole stack that is sum(fibre)/sum(weight).
             spec.FibreMass = reinf.Sum(FibreMassOf);
+            spec.Plies = reinf.Select(l => (FamilyOf(l), FormOf(l), FibreMassOf(l))).ToList();
             double reinfWeight = reinf.Sum(l => l.Weight_kgm2);
             spec.Psi = reinfWeight > 0 ? spec.FibreMass / reinfWeight : 0.0;
 

@@ -65,14 +65,4 @@ namespace EvvoVo.Core.Domain
 
         [JsonExtensionData] public Dictionary<string, JsonElement>? Extra { get; set; }
     }
-
-    public class Overhang
-    {
-        [JsonPropertyName("side")]    public string Side { get; set; }
-        [JsonPropertyName("fwd")]     public bool? Fwd { get; set; }
-        [JsonPropertyName("profile")] public string Profile { get; set; }
-        [JsonPropertyName("LOH")]     public double? Loh { get; set; }
-        [JsonPropertyName("BOH")]     public double? Boh { get; set; }
-        [JsonExtensionData] public Dictionary<string, JsonElement>? Extra { get; set; }
-    }
 }

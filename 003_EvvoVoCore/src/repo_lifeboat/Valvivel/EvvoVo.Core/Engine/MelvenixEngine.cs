@@ -96,7 +96,7 @@ namespace EvvoVo.Core.Engine
                     k = el.Ext("k") ?? k;
                     double longer = Math.Min(s, span), shorter = Math.Max(s, span);
                     er.Checks.Add(sc.CheckPlate(name, longer, shorter, design, locKey, t0, k,
-                        actualT: el.ActualT, slamPressure: hasSlam ? slam : (double?)null, rCurv: el.Ext("r_curv") ?? 0.0));
+                        actualT: el.ActualT, pSlam: hasSlam ? slam : (double?)null, rCurv: el.Ext("r_curv") ?? 0.0));
                 }
                 else if (kind == "stiffener")
                 {
@@ -104,7 +104,7 @@ namespace EvvoVo.Core.Engine
                         ?? (area.StartsWith("bottom") ? 85.0 : 100.0);
                     er.Checks.AddRange(sc.CheckStiffener(name, s, span, design, locKey, m,
                         actualZ: SectionCalc.AsBuiltZ(project, el) ?? el.ActualZ,
-                        slamPressure: hasSlam ? slam : (double?)null, mSlam: mSlam));
+                        pSlam: hasSlam ? slam : (double?)null, mSlam: mSlam));
                 }
                 else if (kind == "girder")
                 {
@@ -112,7 +112,7 @@ namespace EvvoVo.Core.Engine
                     er.Checks.AddRange(sc.CheckGirder(name, girderSpan, girderSpacing, Math.Max(design, slam), el.M ?? 85.0,
                         el.Ext("ks") ?? 0.5, actualZ: SectionCalc.AsBuiltZ(project, el) ?? el.ActualZ,
                         actualWebCm2: el.Ext("actual_web_cm2"),
-                        xNeutral: el.Ext("a") ?? 0.0, r: el.Ext("r") ?? 0.0, n: el.Ext("n") ?? 0.0));
+                        a: el.Ext("a") ?? 0.0, r: el.Ext("r") ?? 0.0, n: el.Ext("n") ?? 0.0));
                 }
                 result.ElementResults.Add(er);
             }
