@@ -328,28 +328,28 @@ namespace EvvoVo.Core.Engine
                 // GLC 1 + GLC 2 combination — §12.7 (Table 11 note c).
                 //   M_c = max( 0,5·GLC1 + GLC2 ; GLC1 + 0,5·GLC2 )
                 //   σ   = M_c / SM(horizontal)   vs   σ_d (Table 12)
-                if (cb.SmCm3 > 0 && mGlc6 > 0 && mGlc2 > 0)
+                if (cb.SmCm3 > 0 && mBi > 0 && mGlc2 > 0)
                 {
-                    double c1 = 0.5 * mGlc6 + mGlc2;
-                    double c2 =       mGlc6 + 0.5 * mGlc2;
+                    double c1 = 0.5 * mBi + mGlc2;
+                    double c2 =       mBi + 0.5 * mGlc2;
                     double mGlc7 = Math.Max(c1, c2);
                     double sigC = mGlc7 * 1e6 / (cb.SmCm3 * 1000.0);
                     var cc = new CheckResult { Name = nm + " — GLC 1+2 combined bending stress", Quantity = "stress", Unit = "N/mm²",
                         Required = Math.Round(sigC, 1), Actual = Math.Round(sD, 1), Clause = P7 + " 12.7 / Table 11 footnote c / Table 12",
                         Formula = "M_c = max(0,5·GLC1 + GLC2 ; GLC1 + 0,5·GLC2),  σ = M_c / SM(horizontal)",
-                        Expr = "0,5·GLC1 + GLC2 = 0,5×" + F(mGlc6) + " + " + F(mGlc2) + " = " + F(c1) + " kNm  |  "
-                             + "GLC1 + 0,5·GLC2 = " + F(mGlc6) + " + 0,5×" + F(mGlc2) + " = " + F(c2) + " kNm  →  "
+                        Expr = "0,5·GLC1 + GLC2 = 0,5×" + F(mBi) + " + " + F(mGlc2) + " = " + F(c1) + " kNm  |  "
+                             + "GLC1 + 0,5·GLC2 = " + F(mBi) + " + 0,5×" + F(mGlc2) + " = " + F(c2) + " kNm  →  "
                              + "greater = " + F(mGlc7) + " kNm (" + (c1 >= c2 ? "0,5·GLC1 + GLC2" : "GLC1 + 0,5·GLC2") + ")  →  "
                              + "σ = " + F(mGlc7) + " kNm / " + F(cb.SmCm3) + " cm³ = " + F(sigC) + " N/mm² vs σd = " + F(sD) };
                     cc.Detail["σd basis"] = basis;
-                    cc.Detail["GLC 1 share [kNm]"] = Math.Round(mGlc6, 1);
+                    cc.Detail["GLC 1 M_Bi, Annex D [kNm]"] = Math.Round(mBi, 1);
                     cc.Detail["GLC 2 share [kNm]"] = Math.Round(mGlc2, 1);
                     cc.Detail["0,5·GLC1 + GLC2 [kNm]"] = Math.Round(c1, 1);
                     cc.Detail["GLC1 + 0,5·GLC2 [kNm]"] = Math.Round(c2, 1);
                     cc.Detail["governing alternative"] = c1 >= c2 ? "0,5·GLC1 + GLC2" : "GLC1 + 0,5·GLC2";
                     cc.Detail["margin between alternatives [kNm]"] = Math.Round(Math.Abs(c1 - c2), 1);
                     cc.Notes.Add("Combined as bending moments, not as stresses. 12.7 does not state the quantity to combine on; combining at stress level gives the same answer here, because both shares act on the same horizontal-axis modulus, but would differ if the two cases were ever taken on different sections.");
-                    cc.Notes.Add("Both GLC 1 and GLC 2 shares are the TOTAL divided equally "
+                    cc.Notes.Add("GLC 1 is this beam's own Annex D moment; the GLC 2 share is the TOTAL divided equally "
                         + string.Format("between the {0} beam(s). Where the mast steps on ", beams.Count)
                         + "one beam rather than on the cross structure as a whole, that beam carries more than its share and this is unconservative for it.");
                     cc.Notes.Add("Table 11 scopes this combination to the Figure 9 d) arrangement. It is applied here whenever both cases produce a moment, which is the cautious reading — check the arrangement before relying on it, or before dismissing it.");
