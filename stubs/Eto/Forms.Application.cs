@@ -46,6 +46,25 @@ namespace Eto.Forms
         public string Text { get => _text; set => _text = value; }
     }
 
+    public class FileFilter
+    {
+        public FileFilter(string name, params string[] extensions) { Name = name; Extensions = extensions; }
+        public string Name { get; set; }
+        public string[] Extensions { get; set; }
+    }
+
+    public abstract class FileDialog : Widget
+    {
+        public string Title { get; set; }
+        public string FileName { get; set; }
+        public Collection<FileFilter> Filters { get; } = [];
+
+        /// <summary>Ok when a file has been chosen (FileName set), else Cancel, as when the user closes it.</summary>
+        public DialogResult ShowDialog(Control parent) => string.IsNullOrEmpty(FileName) ? DialogResult.Cancel : DialogResult.Ok;
+    }
+
+    public class OpenFileDialog : FileDialog { }
+
     public enum DialogResult { None, Ok, Cancel, Yes, No, Abort, Ignore, Retry }
     public enum MessageBoxButtons { OK, OKCancel, YesNo, YesNoCancel }
     public enum MessageBoxType { Information, Warning, Error, Question }

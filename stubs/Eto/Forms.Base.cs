@@ -4,7 +4,11 @@ using Eto.Drawing;
 
 namespace Eto.Forms
 {
-    public abstract class Widget { }
+    public abstract class Widget
+    {
+        /// <summary>The default styles (Eto.Style.Add with no style name) are applied as the widget is made.</summary>
+        protected Widget() { Style.ApplyDefaults(this); }
+    }
 
     public abstract class Control : Widget
     {
@@ -51,6 +55,11 @@ namespace Eto.Forms
         public bool Resizable { get; set; }
         public Icon Icon { get; set; }
 
+        /// <summary>Raised when the window comes up; the user acts on it from here.</summary>
+        public event EventHandler<EventArgs> Shown;
+
+        protected void OnShown() => Shown?.Invoke(this, EventArgs.Empty);
+
         public virtual void Close() { }
     }
 
@@ -59,21 +68,47 @@ namespace Eto.Forms
         public Button DefaultButton { get; set; }
         public Button AbortButton { get; set; }
 
-        /// <summary>No one waits at a screen, so the dialog returns at once.</summary>
-        public void ShowModal(Control owner = null) { }
+        /// <summary>No one waits at a screen: the dialog is shown, and returns once Shown has run.</summary>
+        public void ShowModal(Control owner = null) => OnShown();
     }
 
     public class Dialog<T> : Dialog
     {
         public T Result { get; set; }
 
-        /// <summary>Returns <see cref="Result"/>: what <see cref="Close(T)"/>, or the code before showing, set.</summary>
-        public new T ShowModal(Control owner = null) => Result;
+        /// <summary>Raises Shown, then returns <see cref="Result"/>: what <see cref="Close(T)"/>, or the code before showing, set.</summary>
+        public new T ShowModal(Control owner = null)
+        {
+            OnShown();
+            return Result;
+        }
 
         public void Close(T result)
         {
             Result = result;
             Close();
+        }
+    }
+}
+
+namespace Eto
+{
+    using Eto.Forms;
+
+    public delegate void StyleWidgetHandler<TWidget>(TWidget widget) where TWidget : Widget;
+
+    /// <summary>Styles applied to widgets; a handler added with no style name applies to every widget of its type.</summary>
+    public static class Style
+    {
+        static readonly List<(string Style, Type Type, Action<Widget> Handler)> Handlers = [];
+
+        public static void Add<TWidget>(string style, StyleWidgetHandler<TWidget> handler) where TWidget : Widget
+            => Handlers.Add((style, typeof(TWidget), w => handler((TWidget)w)));
+
+        internal static void ApplyDefaults(Widget w)
+        {
+            foreach (var h in Handlers.ToList())
+                if (h.Style == null && h.Type.IsInstanceOfType(w)) h.Handler(w);
         }
     }
 }
