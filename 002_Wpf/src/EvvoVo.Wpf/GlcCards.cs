@@ -84,7 +84,7 @@ namespace EvvoVo.Wpf
 
             geo.Inputs.Add(GlcField.Num("Front crossbeam between hulls?  1 = yes", "",
                 "Table 14's factor a for GLC 3: 0,50 with a crossbeam between the hulls or floats at the fore overhang, 0,67 without. Ticking it cuts the leeward hull's broaching load by a quarter, so it is an explicit statement about the craft rather than something guessed from the beam list. A wet deck counts as structure between the hulls either way.",
-                v.HasFrontCrossbeam ? 1 : 0, (pp, d) => pp.Vessel.HasFrontCrossbeam = d > 0.5, commit: true));
+                v.HasFrontCrossbeam ? 1 : 0, (pp, d) => pp.Vessel.HasFrontCrossbeam = d > 0.5, zeroIsValue: true));
 
             if (wd)
             {
@@ -102,10 +102,10 @@ namespace EvvoVo.Wpf
                     v.WetdeckEi, (pp, d) => pp.Vessel.WetdeckEi = d));
                 geo.Inputs.Add(GlcField.Num("Wet deck forward edge  x", "m",
                     "Longitudinal position of the forward edge, on the same datum as a crossbeam x*. With no discrete beams, this and the aft edge are the two supports GLC 4's buoyancy force reacts against — so they must differ from each other; only their separation is used.",
-                    v.WetdeckXFwdM, (pp, d) => pp.Vessel.WetdeckXFwdM = d, commit: true));
+                    v.WetdeckXFwdM, (pp, d) => pp.Vessel.WetdeckXFwdM = d, zeroIsValue: true));
                 geo.Inputs.Add(GlcField.Num("Wet deck aft edge  x", "m",
                     "Longitudinal position of the aft edge. 0 is a perfectly good value — the datum is yours to pick, and the aft edge is the natural place to put the origin.",
-                    v.WetdeckXAftM, (pp, d) => pp.Vessel.WetdeckXAftM = d, commit: true));
+                    v.WetdeckXAftM, (pp, d) => pp.Vessel.WetdeckXAftM = d, zeroIsValue: true));
             }
             else
             {
@@ -236,7 +236,7 @@ namespace EvvoVo.Wpf
 
             g4.Inputs.Add(GlcField.Num("F_B station  x", "m",
                 "Longitudinal position of F_B's line of action, on the same datum as the crossbeam x* and the wet deck edges. Figure 12 puts it BETWEEN the two supports; its distance to each is what splits it between them. A position of 0 is valid — it is a coordinate, not a magnitude. This is the one quantity in this case that genuinely depends on hull form: the magnitude of F_B follows from flotation, its centroid does not.",
-                v.FbXM, (pp, d) => pp.Vessel.FbXM = d, commit: true));
+                v.FbXM, (pp, d) => pp.Vessel.FbXM = d, zeroIsValue: true));
 
             EnsureOverhangs(v, tri);
             for (int i = 0; i < v.Overhangs.Count; i++)

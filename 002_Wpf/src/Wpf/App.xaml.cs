@@ -1,8 +1,8 @@
 using System;
 using System.Windows;
-using Licensing = EvvoVo.Licensing.LicenseController;
 
 namespace EvvoVo.Wpf;
+using Licensing = EvvoVo.Licensing.LicenseController;
 
 public partial class App : Application
 {
