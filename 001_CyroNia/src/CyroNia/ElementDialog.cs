@@ -440,7 +440,7 @@ public class ElementDialog : Dialog<bool>
                 | Rhino.DocObjects.ObjectType.Extrusion, out picked);
         }
         finally { Visible = wasVisible; }
-        if (res != Result.Success || picked == null) return;
+        if (res != Rhino.Commands.Result.Success || picked == null) return;
         var obj = picked.Object();
         if (obj == null) return;
         var bb = obj.Geometry?.GetBoundingBox(true) ?? BoundingBox.Unset;
@@ -913,7 +913,7 @@ public class ElementDialog : Dialog<bool>
             {
                 Visible = false;
                 if (RhinoGet.GetOneObject("Select the curved member's curve", false,
-                        Rhino.DocObjects.ObjectType.Curve, out ObjRef picked) != Result.Success)
+                        Rhino.DocObjects.ObjectType.Curve, out ObjRef picked) != Rhino.Commands.Result.Success)
                     return;
                 curve = picked?.Curve();
             }

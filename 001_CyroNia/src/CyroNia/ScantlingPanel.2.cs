@@ -8,7 +8,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Eto.Forms;
 using EvvoVo.Core.Domain;
-using EvvoVo.Core.Reference;
 using EvvoVo.Data;
 using Rhino;
 using Rhino.DocObjects;
@@ -59,7 +58,7 @@ public partial class ScantlingPanel : Panel
         // Capture the rhino object in local (outer-lambda) terms so the inner Saved
         // handler can resolve it.
         RhinoObject roFinal = ro;
-        var dlg = new GlazingDialog(g, _proj, ro, predicted, why);
+        var dlg = new GlazingDialog(new List<JsonObject> { g }, ro == null ? null : new List<RhinoObject> { ro }, _proj, predicted, why);
         dlg.Saved += () =>
         {
             try

@@ -144,7 +144,7 @@ namespace CyroNia
                     {
                         try
                         {
-                            string lp = EvvoVo.Core.PredictionLog.Path_;
+                            string lp = PredictionLog.Path_;
                             if (!File.Exists(lp))
                             {
 

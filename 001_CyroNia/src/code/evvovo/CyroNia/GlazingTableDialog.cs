@@ -77,20 +77,21 @@ public class GlazingTableDialog : Dialog<bool>
         close.Click += (s, e) => Close(false);
         AbortButton = close;
 
-        Content = new DynamicLayout { Padding = 6, Spacing = new Size(8, 8) }
-            .Add(grid, yscale: true)
-            .AddRow(new Label
+        var layout = new DynamicLayout { Padding = 6, Spacing = new Size(8, 8) };
+        layout.Add(grid, yscale: true);
+        layout.AddRow(new Label
             {
                 Text = $"{_rows.Count} pane(s). Required thicknesses are ISO 12216 §7; "
                      + "the build-up column is as specified, not calculated.",
                 TextColor = Colors.Gray,
-            })
-            .AddRow(new StackLayout
+            });
+        layout.AddRow(new StackLayout
             {
                 Orientation = Orientation.Horizontal,
                 Spacing = 6,
                 Items = { copy, insert, null, close }
             });
+        Content = layout;
     }
 
     /// <summary>

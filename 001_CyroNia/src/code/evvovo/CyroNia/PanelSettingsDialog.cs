@@ -56,10 +56,11 @@ namespace CyroNia
             var reset = new Button { Text = "Reset score" };
             reset.Click += (s, e) => { ScantlingPanel.ResetScore(); scoreLbl.Text = ScantlingPanel.ScoreSummary(); };
             var gbox = new GroupBox { Text = "Prediction hit-rate (global)" };
-            gbox.Content = new DynamicLayout { Padding = 6, Spacing = new Size(6, 6) }
-                .AddRow(scoreLbl)
-                .AddRow(new StackLayout { Orientation = Orientation.Horizontal, Spacing = 6,
+            var score = new DynamicLayout { Padding = 6, Spacing = new Size(6, 6) };
+            score.AddRow(scoreLbl);
+            score.AddRow(new StackLayout { Orientation = Orientation.Horizontal, Spacing = 6,
                                           Items = { null, new StackLayoutItem(reset) } });
+            gbox.Content = score;
 
             var outer = new DynamicLayout { Padding = 6, Spacing = new Size(6, 10) };
             outer.Add(form);
