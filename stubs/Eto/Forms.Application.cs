@@ -115,7 +115,10 @@ namespace Eto.Forms
     {
         public MenuItemCollection Items { get; } = [];
 
-        /// <summary>Nothing pops up without a screen.</summary>
-        public void Show(Control relativeTo) { }
+        /// <summary>Raised as the menu opens; the user picks an item from here.</summary>
+        public event EventHandler<EventArgs> Opening;
+
+        /// <summary>Nothing pops up without a screen: the menu opens (Opening) and closes at once.</summary>
+        public void Show(Control relativeTo) => Opening?.Invoke(this, EventArgs.Empty);
     }
 }
