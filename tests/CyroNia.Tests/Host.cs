@@ -15,6 +15,9 @@ namespace CyroNia.Tests
 
         static Host()
         {
+            // The user's application data (the prediction log) goes to a folder of the test run's own.
+            string appData = Directory.CreateTempSubdirectory("cyronia-appdata").FullName;
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", appData);
             new Eto.Forms.Application();
             RhinoDoc.Create(null);
             PlugIn = new CyroNiaPlugin();

@@ -691,11 +691,8 @@ public class GlazingDialog : Dialog<bool>
         catch { return def; }
     }
 
-    private static double D(JsonNode n, double def)
-    {
-        try { return n == null ? def : n.GetValue<double>(); }
-        catch { return def; }
-    }
+    // any number, int-typed too: held_sides and plies are stored as ints
+    private static double D(JsonNode n, double def) => ScantlingPanel.GetD(n, def);
 
     private static bool? B(JsonNode n)
     {

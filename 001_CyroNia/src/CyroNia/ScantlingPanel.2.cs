@@ -103,22 +103,20 @@ public partial class ScantlingPanel : Panel
     void OpenGlazingDialogMulti(RhinoDoc doc, List<RhinoObject> objs)
     {
         // One JsonObject per window: a fresh NewGlazing() for ones not yet linked, the
-        // linked one otherwise. Capture WHICH were new so we can Add only those at save.
+        // linked one otherwise. At save, only those not yet in the list are added.
         var gs = new List<JsonObject>();
-        var newFlags = new List<bool>();
         foreach (RhinoObject ro in objs)
         {
             string linked = ro.Attributes.GetUserString(UserKey);
             JsonObject e = linked != null ? FindGlz(linked) : null;
             bool isNew = e == null;
-            e ??= NewGlazing();
+            e ??= NewGlazing(gs);     // named apart from the batch's other new windows too
             if (isNew && GetB(_proj?["use_insights"], true))
             {
                 string area = SuggestGlazingArea(ro, out _);
                 if (area != null) e["area"] = area;
             }
             gs.Add(e);
-            newFlags.Add(isNew);
         }
         if (gs.Count == 0) return;
         var dlg = new GlazingDialog(gs, objs, _proj, null, null);
@@ -128,7 +126,7 @@ public partial class ScantlingPanel : Panel
             {
                 for (int i = 0; i < gs.Count; i++)
                 {
-                    if (newFlags[i]) _glz.Add(gs[i]);
+                    if (!_glz.Contains(gs[i])) _glz.Add(gs[i]);     // the dialog re-orders gs
                     objs[i].Attributes.SetUserString(UserKey, Str(gs[i]["name"]));
                     objs[i].CommitChanges();
                 }
@@ -160,7 +158,7 @@ public partial class ScantlingPanel : Panel
     /// demihull):
     ///
     ///   • The smallest model X of the picked lines becomes the origin X.
-    ///   • Their mean height becomes the waterline datum Z.
+    ///   • Their mean height less the draught T becomes the baseline Z.
     ///   • For a multihull, their transverse separation becomes B_CB.
     ///
     /// The values are written to the project's vessel block and saved.
@@ -204,7 +202,7 @@ public partial class ScantlingPanel : Panel
         double xModel = bbs.Min(b => b.Min.X);
         double zMidModel = bbs.Average(b => 0.5 * (b.Min.Z + b.Max.Z));
         OriginX = xModel * s;        // in metres
-        BaselineZ = zMidModel * s;
+        BaselineZ = zMidModel * s - GetD(_proj?["vessel"]?["T"], 0);   // the lines are at the draught; z is measured from the baseline
 
         var v = _proj["vessel"] as JsonObject;
         if (v == null) { RhinoApp.WriteLine("Project has no vessel block."); return; }
@@ -212,7 +210,7 @@ public partial class ScantlingPanel : Panel
         v["baseline_z_m"] = Math.Round(BaselineZ, 4);
 
         string what = $"Vessel axes set — origin X {OriginX:0.###} m, " +
-                      $"waterline datum Z {BaselineZ:0.###} m.";
+                      $"baseline Z {BaselineZ:0.###} m.";
         if (multi)
         {
             // B_CB is the transverse distance between the centres of the two lines.
@@ -234,7 +232,7 @@ public partial class ScantlingPanel : Panel
         if (draught > 0)
         {
             // Report where the model puts the canoe body bottom for this draught.
-            double keel = BaselineZ - draught;
+            double keel = BaselineZ;
             what += $"  Canoe body bottom implied at model Z {keel / s:0.##}.";
         }
 
@@ -357,9 +355,9 @@ public partial class ScantlingPanel : Panel
     // ================================ glazing tab ================================
 
     /// <summary>A fresh window with the remembered defaults.</summary>
-    JsonObject NewGlazing() => new JsonObject
+    JsonObject NewGlazing(List<JsonObject> pending = null) => new JsonObject
     {
-        ["name"] = UniqueGlzName("Window"),
+        ["name"] = UniqueGlzName("Window", pending),
         ["group"] = "hull", ["area"] = "area_2b",
         ["material"] = Pref(GlzMatKey, "PMMA"),
         ["shape"] = Pref(GlzShapeKey, "rectangular"),
@@ -369,10 +367,11 @@ public partial class ScantlingPanel : Panel
         ["b_mm"] = 400d, ["a_mm"] = 700d, ["held_sides"] = 4, ["t_mm"] = 0d
     };
 
-    string UniqueGlzName(string baseName)
+    string UniqueGlzName(string baseName, List<JsonObject> pending = null)
     {
         var taken = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         if (_glz != null) foreach (JsonNode n in _glz) taken.Add(Str(n["name"]));
+        if (pending != null) foreach (JsonObject n in pending) taken.Add(Str(n["name"]));
         for (int i = 1; ; i++)
         {
             string n = $"{baseName} {i}";
