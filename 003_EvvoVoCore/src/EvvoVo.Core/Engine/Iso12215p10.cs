@@ -290,7 +290,8 @@ namespace EvvoVo.Core.Engine
             return r;
         }
 
-        /// <summary>Table E.1 — the worked monohull, case a.</summary>
+        /// <summary>Annex E monohull, case a: the rules Table E.1 shows, on a craft of its kind. Table E.1's own
+        /// inputs and printed figures are not held here yet; they are to be added as lines of this list.</summary>
         public static List<Check> SelfTestAnnexE()
         {
             var c = new List<Check>();
@@ -314,7 +315,8 @@ namespace EvvoVo.Core.Engine
             return c;
         }
 
-        /// <summary>Table E.2 — the worked catamaran, case b.</summary>
+        /// <summary>Annex E catamaran, case b: the rules Table E.2 shows, on a craft of its kind. Table E.2's own
+        /// inputs and printed figures are not held here yet; they are to be added as lines of this list.</summary>
         public static List<Check> SelfTestAnnexE2()
         {
             var c = new List<Check>();
