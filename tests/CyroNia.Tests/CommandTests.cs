@@ -18,7 +18,6 @@ namespace CyroNia.Tests
         static Action<ScantlingSettingsDialog> OnSettings;
         static Action<PanelSettingsDialog> OnPanelSettings;
         static Action<ElementDialog> OnElementDialog;
-        static string OpenPath;
 
         static CommandTests()
         {
@@ -26,24 +25,17 @@ namespace CyroNia.Tests
             Eto.Style.Add<ScantlingSettingsDialog>(null, d => d.Shown += (s, e) => OnSettings?.Invoke(d));
             Eto.Style.Add<PanelSettingsDialog>(null, d => d.Shown += (s, e) => OnPanelSettings?.Invoke(d));
             Eto.Style.Add<ElementDialog>(null, d => d.Shown += (s, e) => OnElementDialog?.Invoke(d));
-            Eto.Style.Add<OpenFileDialog>(null, d => { if (OpenPath != null) d.FileName = OpenPath; });
         }
 
         static T Find<T>(Container c, Func<T, bool> pick = null) where T : Control =>
             c.Children.OfType<T>().First(pick ?? (_ => true));
-
-        static void Click(Container c, string text) => Find<Button>(c, b => b.Text == text).PerformClick();
 
         /// <summary>A panel with the project file opened through Database….</summary>
         static ScantlingPanel OpenProject(string json, out string path)
         {
             path = Path.Combine(Path.GetTempPath(), $"cyta-{Guid.NewGuid():N}.json");
             File.WriteAllText(path, json);
-            var panel = new ScantlingPanel();
-            OpenPath = path;
-            try { Click(panel, "Database…"); }
-            finally { OpenPath = null; }
-            return panel;
+            return Host.Open(path);
         }
 
         const string Iso = """
@@ -107,12 +99,12 @@ namespace CyroNia.Tests
             double[] before = ScantlingSettings.Thicknesses;
             try
             {
-                OnSettings = d => { Find<TextBox>(d).Text = "10; 4 6,5"; Click(d, "OK"); };
+                OnSettings = d => { Find<TextBox>(d).Text = "10; 4 6,5"; Host.Press(d, "OK"); };
                 string saved = Host.Printed(() => RhinoApp.RunScript("nsctSettings", false));
                 Assert.Equal([4.0, 5, 6, 10], ScantlingSettings.Thicknesses);
                 Assert.Contains("list 4, 5, 6, 10 mm", saved);
 
-                OnSettings = d => { Find<TextBox>(d).Text = "4, six, 8"; Click(d, "OK"); };
+                OnSettings = d => { Find<TextBox>(d).Text = "4, six, 8"; Host.Press(d, "OK"); };
                 string refused = Host.Printed(() => RhinoApp.RunScript("nsctSettings", false));
                 Assert.Contains("[Warning] Valvivel Scantling: The thickness list is empty or unreadable", refused);
                 Assert.Equal([4.0, 5, 6, 10], ScantlingSettings.Thicknesses);
@@ -166,9 +158,9 @@ namespace CyroNia.Tests
                 steppers[0].Value = 0.55;
                 steppers[2].Value = 0.75;
                 steppers[3].Value = 250;
-                Click(d, "OK");
+                Host.Press(d, "OK");
             };
-            try { Click(panel, "⚙"); }
+            try { Host.Press(panel, "⚙"); }
             finally { OnPanelSettings = null; }
 
             JsonNode saved = JsonNode.Parse(File.ReadAllText(path));
@@ -194,8 +186,8 @@ namespace CyroNia.Tests
                 Brep plate = Brep.CreatePlanarBreps([new PolylineCurve(new[]
                     { new Point3d(3000, 0, 200), new Point3d(4000, 0, 200), new Point3d(4000, 500, 200), new Point3d(3000, 500, 200), new Point3d(3000, 0, 200) })], 0.001)[0];
                 doc.Objects.Select(doc.Objects.AddBrep(plate));
-                OnElementDialog = d => Click(d, "OK (save)");
-                try { Click(panel, "Define / Edit…"); }
+                OnElementDialog = d => Host.Press(d, "OK (save)");
+                try { Host.Press(panel, "Define / Edit…"); }
                 finally { OnElementDialog = null; }
 
                 Assert.StartsWith(home, PredictionLog.Path_);

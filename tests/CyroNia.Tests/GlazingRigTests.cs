@@ -21,7 +21,6 @@ namespace CyroNia.Tests
         static Action<RigDialog> OnRig;
         static Action<ElementDialog> OnElement;
         static Action<ProfileDialog> OnProfile;
-        static string MenuPick, OpenPath;
         const string Key = "scantling_element";   // the user string that links an object to its window or element
 
         static GlazingRigTests()
@@ -31,22 +30,9 @@ namespace CyroNia.Tests
             Eto.Style.Add<RigDialog>(null, d => d.Shown += (s, e) => OnRig?.Invoke(d));
             Eto.Style.Add<ElementDialog>(null, d => d.Shown += (s, e) => OnElement?.Invoke(d));
             Eto.Style.Add<ProfileDialog>(null, d => d.Shown += (s, e) => OnProfile?.Invoke(d));
-            Eto.Style.Add<OpenFileDialog>(null, d => { if (OpenPath != null) d.FileName = OpenPath; });
-            Eto.Style.Add<ContextMenu>(null, m => m.Opening += (s, e) =>
-            {
-                string pick = MenuPick;
-                MenuPick = null;
-                if (pick != null) m.Items.OfType<ButtonMenuItem>().First(i => i.Text == pick).PerformClick();
-            });
         }
 
         // ---- playing the user ----
-
-        static Button Btn(Container c, string text) => c.Children.OfType<Button>().First(b => b.Text == text);
-
-        /// <summary>The first control of type T after the label with this text.</summary>
-        static T After<T>(Container c, string label) where T : Control =>
-            c.Children.SkipWhile(x => !(x is Label l && l.Text == label)).OfType<T>().First();
 
         static void Enter(CalcBox box, string text) { box.Text = text; box.Commit(); }
 
@@ -62,11 +48,7 @@ namespace CyroNia.Tests
         {
             Host.NewDoc();
             Host.RegisterPanel();
-            var p = new ScantlingPanel();
-            OpenPath = path;
-            try { Btn(p, "Database…").PerformClick(); }
-            finally { OpenPath = null; }
-            return p;
+            return Host.Open(path);
         }
 
         static void Tab(ScantlingPanel p, string text)
@@ -75,11 +57,7 @@ namespace CyroNia.Tests
             tabs.SelectedIndex = tabs.Pages.IndexOf(tabs.Pages.First(t => t.Text == text));
         }
 
-        static void Tools(ScantlingPanel p, string item)
-        {
-            MenuPick = item;
-            Btn(p, "Tools ▾").PerformClick();
-        }
+        static void Tools(ScantlingPanel p, string item) => Host.Menu(p, "Tools ▾", item);
 
         static JsonNode Saved(string path) => JsonNode.Parse(File.ReadAllText(path));
 
@@ -128,16 +106,16 @@ namespace CyroNia.Tests
                 // one window: laminated of three plies, held on three sides
                 OnGlazing = d =>
                 {
-                    Enter(After<CalcBox>(d, "Sides held (2/3/4):"), "3");
+                    Enter(Host.After<CalcBox>(d, "Sides held (2/3/4):"), "3");
                     d.Children.OfType<RadioButton>().First(r => r.Text.StartsWith("Laminated")).Checked = true;
-                    Enter(After<CalcBox>(d, "Glass plies:"), "3");
-                    Btn(d, "OK (save)").PerformClick();
+                    Enter(Host.After<CalcBox>(d, "Glass plies:"), "3");
+                    Host.Press(d, "OK (save)");
                 };
                 Select(doc, fwd);
-                Btn(p, "Define / Edit…").PerformClick();
+                Host.Press(p, "Define / Edit…");
                 // re-opened and confirmed unchanged, it keeps what was saved
-                OnGlazing = d => Btn(d, "OK (save)").PerformClick();
-                Btn(p, "Define / Edit…").PerformClick();
+                OnGlazing = d => Host.Press(d, "OK (save)");
+                Host.Press(p, "Define / Edit…");
                 JsonNode one = Saved(path)["glazing"][0];
                 Assert.Equal("Window 1", (string)one["name"]);
                 Assert.Equal(3, (int)one["held_sides"]);
@@ -147,7 +125,7 @@ namespace CyroNia.Tests
 
                 // three at once: the linked one and two new ones
                 Select(doc, fwd, mid, aft);
-                Btn(p, "Define / Edit…").PerformClick();
+                Host.Press(p, "Define / Edit…");
             }
             finally { OnGlazing = null; }
 
@@ -162,7 +140,7 @@ namespace CyroNia.Tests
             Assert.Equal(3, (int)glz.Single(g => (string)g["name"] == "Window 1")["held_sides"]);
 
             // Calculate all: each window's row carries the ISO 12216 check of the saved window
-            Btn(p, "Calculate all").PerformClick();
+            Host.Press(p, "Calculate all");
             var rows = p.Children.OfType<GridView>().Select(g => g.DataStore).OfType<IEnumerable<GlzRow>>().First().ToList();
             Project saved = ProjectJson.FromJson(File.ReadAllText(path));
             Assert.Equal(3, rows.Count);
@@ -196,9 +174,9 @@ namespace CyroNia.Tests
             OnTable = d =>
             {
                 lines = d.Children.OfType<GridView>().First().DataStore.Cast<GlazingTableDialog.Line11>().ToList();
-                Btn(d, "Copy (TSV)").PerformClick();
+                Host.Press(d, "Copy (TSV)");
                 RhinoApp.SendKeystrokes("0,0,0", true);
-                Btn(d, "Insert into document…").PerformClick();
+                Host.Press(d, "Insert into document…");
             };
             try { Tools(p, "Glazing schedule…"); }
             finally { OnTable = null; }
@@ -293,10 +271,10 @@ namespace CyroNia.Tests
             };
             OnRig = d =>
             {
-                foreach (var kv in dims) After<TextBox>(d, kv.Key).Text = kv.Value;
-                Btn(d, "Save").PerformClick();
+                foreach (var kv in dims) Host.After<TextBox>(d, kv.Key).Text = kv.Value;
+                Host.Press(d, "Save");
             };
-            try { Btn(p, "Enter / edit rig…").PerformClick(); }
+            try { Host.Press(p, "Enter / edit rig…"); }
             finally { OnRig = null; }
             JsonNode rig = Saved(path)["rig"];
             Assert.Equal((10.0, 3.5, 11.0, 4.0, 1.0, 1.2, 4.5, 0.0),
@@ -306,7 +284,7 @@ namespace CyroNia.Tests
             // Preview: mast base typed at (2000, 0, 800) mm. Mast, boom, leech, forestay, backstay and the
             // H_BI drop; no chainplate beam, so no shrouds.
             RhinoApp.SendKeystrokes("2000,0,800", true);
-            string said = Host.Printed(() => Btn(p, "Preview rigging").PerformClick());
+            string said = Host.Printed(() => Host.Press(p, "Preview rigging"));
             Assert.Contains("rig preview on — 6 line(s)", said);
             Assert.Contains("B_CP not set — no shrouds.", said);
             var lines = doc.Views.LastFrame.Lines;
@@ -317,14 +295,14 @@ namespace CyroNia.Tests
             Assert.Equal(0.8, (double)Saved(path)["rig"]["view_mast_z_m"], 9);
 
             // Edit on model: one node per rig point; drag the forestay foot 0.5 m forward and the hounds 0.5 m up
-            Btn(p, "Edit on model").PerformClick();
+            Host.Press(p, "Edit on model");
             var nodes = doc.Objects.Where(o => o.Attributes.GetUserString(RigEdit.NodeKey) != null)
                 .ToDictionary(o => o.Attributes.GetUserString(RigEdit.NodeKey));
             Assert.Equal(new[] { "backstayfoot", "base", "boomend", "forestayfoot", "hounds", "sailhead" }, nodes.Keys.Order());
             Assert.Equal(10800, ((Point)nodes["hounds"].Geometry).Location.Z, 6);
             doc.Objects.Replace(nodes["forestayfoot"].Id, new Point3d(6000, 0, 800));
             doc.Objects.Replace(nodes["hounds"].Id, new Point3d(2000, 0, 11300));
-            Btn(p, "Apply from model").PerformClick();
+            Host.Press(p, "Apply from model");
 
             rig = Saved(path)["rig"];
             Assert.Equal(4.0, (double)rig["J_m"], 4);
@@ -332,7 +310,7 @@ namespace CyroNia.Tests
             Assert.Equal(11.0, (double)rig["P_m"], 4);
             Assert.Equal(4.0, (double)rig["E_m"], 4);
             Assert.Equal(0.0, (double)rig["beta_m_deg"], 4);
-            Btn(p, "Hide rig preview").PerformClick();
+            Host.Press(p, "Hide rig preview");
         }
 
         // ---- job 16 ----
@@ -375,17 +353,17 @@ namespace CyroNia.Tests
             Assert.Equal(162, Top(ghosts, 500), 6);        // hw + tf of the tee
 
             // New profile from the element dialog of S1: FB120x10, added to the project and assigned
-            OnElement = d => { Btn(d, "New…").PerformClick(); Btn(d, "OK (save)").PerformClick(); };
+            OnElement = d => { Host.Press(d, "New…"); Host.Press(d, "OK (save)"); };
             OnProfile = d =>
             {
-                Enter(After<CalcBox>(d, "Web height hw [mm]:"), "120");
-                Enter(After<CalcBox>(d, "Web thickness tw [mm]:"), "10");
-                Btn(d, "Add profile").PerformClick();
+                Enter(Host.After<CalcBox>(d, "Web height hw [mm]:"), "120");
+                Enter(Host.After<CalcBox>(d, "Web thickness tw [mm]:"), "10");
+                Host.Press(d, "Add profile");
             };
             try
             {
                 Select(doc, s1);
-                Btn(p, "Define / Edit…").PerformClick();
+                Host.Press(p, "Define / Edit…");
             }
             finally { OnElement = null; OnProfile = null; }
 

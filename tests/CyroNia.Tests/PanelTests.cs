@@ -16,21 +16,10 @@ namespace CyroNia.Tests
     /// <summary>The panel's project, element, More ▾ and Tools ▾ jobs, played as the user plays them.</summary>
     public class PanelTests : IDisposable
     {
-        // What the user answers as a file dialog, a menu or a dialog comes up; null when no test waits for one.
-        static string FilePick, MenuPick;
+        // What the user does in a dialog as it comes up; null when no test waits for one.
         static Action<Dialog> OnDialog;
 
-        static PanelTests()
-        {
-            Eto.Style.Add<OpenFileDialog>(null, d => { if (FilePick != null) d.FileName = FilePick; });
-            Eto.Style.Add<ContextMenu>(null, m => m.Opening += (s, e) =>
-            {
-                string pick = MenuPick;
-                MenuPick = null;
-                if (pick != null) m.Items.OfType<ButtonMenuItem>().First(i => i.Text.StartsWith(pick)).PerformClick();
-            });
-            Eto.Style.Add<Dialog>(null, d => d.Shown += (s, e) => OnDialog?.Invoke(d));
-        }
+        static PanelTests() => Eto.Style.Add<Dialog>(null, d => d.Shown += (s, e) => OnDialog?.Invoke(d));
 
         const string Tag = "scantling_element";
         readonly string _dir = Directory.CreateTempSubdirectory("cytb-").FullName;
@@ -48,7 +37,6 @@ namespace CyroNia.Tests
 
         public void Dispose()
         {
-            FilePick = MenuPick = null;
             OnDialog = null;
             ScantlingSettings.AutoStandardThickness = false;
             Directory.Delete(_dir, true);
@@ -83,24 +71,11 @@ namespace CyroNia.Tests
 
         // ---- playing the user ----
 
-        static void Press(Container c, string text) => c.Children.OfType<Button>().First(b => b.Text == text).PerformClick();
-
-        /// <summary>The first control of type T after the label with this text.</summary>
-        static T After<T>(Container c, string label) where T : Control =>
-            c.Children.SkipWhile(x => !(x is Label l && l.Text == label)).Skip(1).OfType<T>().First();
-
         static string Sel(DropDown d) => d.Items[d.SelectedIndex].Text;
 
-        void Menu(string button, string item) { MenuPick = item; Press(_panel, button); }
+        void Menu(string button, string item) => Host.Menu(_panel, button, item);
 
-        /// <summary>A new panel; Database… answered with this file (a project database, or a project .json).</summary>
-        void OpenFile(string path)
-        {
-            _panel = new ScantlingPanel();
-            FilePick = path;
-            Press(_panel, "Database…");
-            FilePick = null;
-        }
+        void OpenFile(string path) => _panel = Host.Open(path);
 
         void Open(JsonObject boat)
         {
@@ -111,7 +86,7 @@ namespace CyroNia.Tests
 
         JsonNode OnDisk() => JsonNode.Parse(File.ReadAllText(_json));
 
-        JsonNode Saved() { Press(_panel, "Save project"); return OnDisk(); }
+        JsonNode Saved() { Host.Press(_panel, "Save project"); return OnDisk(); }
 
         static JsonNode El(JsonNode proj, string name) => proj["elements"].AsArray().Single(e => (string)e["name"] == name);
 
@@ -150,7 +125,7 @@ namespace CyroNia.Tests
             {
                 var list = d.Children.OfType<ListBox>().Single();
                 list.SelectedIndex = list.Items.ToList().FindIndex(i => i.Text.StartsWith("Zephyr"));
-                Press(d, "Open");
+                Host.Press(d, "Open");
             };
             OpenFile(path);
 
@@ -169,10 +144,10 @@ namespace CyroNia.Tests
             string path = Path.Combine(_dir, "projects.db");
             long id;
             using (var db = new Database(path)) id = db.Insert(ProjectJson.FromJson(Boat("Zephyr", Plate("Bottom")).ToJsonString()));
-            OnDialog = d => Press(d, "Open");
+            OnDialog = d => Host.Press(d, "Open");
             OpenFile(path);
             using var desk = new Database(path);
-            Assert.DoesNotContain("changed elsewhere", Host.Printed(() => Press(_panel, "Save project")));
+            Assert.DoesNotContain("changed elsewhere", Host.Printed(() => Host.Press(_panel, "Save project")));
 
             // The desktop program, which loaded the project meanwhile, saves L = 13 m.
             Project theirs = desk.Load(id);
@@ -180,17 +155,17 @@ namespace CyroNia.Tests
             desk.Update(id, theirs, desk.LoadStamp(id), out bool stale);
             Assert.False(stale);
 
-            string said = Host.Printed(() => Press(_panel, "Save project"));
+            string said = Host.Printed(() => Host.Press(_panel, "Save project"));
             Assert.Contains("[Warning] Project changed elsewhere: This project has been changed in the database", said);
             Assert.Equal(10, desk.Load(id).Vessel.L);        // answered Yes: the panel's copy overwrote it
-            Assert.DoesNotContain("changed elsewhere", Host.Printed(() => Press(_panel, "Save project")));
+            Assert.DoesNotContain("changed elsewhere", Host.Printed(() => Host.Press(_panel, "Save project")));
         }
 
         [Fact]
         public void CalculateAll_FillsRowsFromTheEngine_AndWritesReqT()
         {
             Open(Boat("Zephyr", Plate("Bottom", 6), Plate("Blank")));
-            Press(_panel, "Calculate all");
+            Host.Press(_panel, "Calculate all");
 
             Row bottom = Rows[0], blank = Rows[1];
             Assert.Equal((F(P, "0.0"), F(Math.Round(T, 2), "0.###") + " mm", F(T / 6 * 100, "0") + "%", "OK"),
@@ -209,17 +184,17 @@ namespace CyroNia.Tests
             var results = new List<string>();
             OnDialog = d =>
             {
-                bool plate = Sel(After<DropDown>(d, "Kind:")) == "plate";
-                seen.Add((Sel(After<DropDown>(d, "Kind:")), Sel(After<DropDown>(d, "Area:")), After<CalcBox>(d, "x / L:").Value,
-                          After<CalcBox>(d, "z0 [m] (above baseline):").Value, After<CalcBox>(d, plate ? "Short side b [m]:" : "Spacing s [m]:").Value,
-                          After<CalcBox>(d, plate ? "Long side l [m]:" : "Unsupported length l [m]:").Value));
-                results.Add(After<Label>(d, "Result:").Text);
-                Press(d, "OK (save)");
+                bool plate = Sel(Host.After<DropDown>(d, "Kind:")) == "plate";
+                seen.Add((Sel(Host.After<DropDown>(d, "Kind:")), Sel(Host.After<DropDown>(d, "Area:")), Host.After<CalcBox>(d, "x / L:").Value,
+                          Host.After<CalcBox>(d, "z0 [m] (above baseline):").Value, Host.After<CalcBox>(d, plate ? "Short side b [m]:" : "Spacing s [m]:").Value,
+                          Host.After<CalcBox>(d, plate ? "Long side l [m]:" : "Unsupported length l [m]:").Value));
+                results.Add(Host.After<Label>(d, "Result:").Text);
+                Host.Press(d, "OK (save)");
             };
             RhinoObject plate = Select(AddPlate(6000, 7000, 200));
-            Press(_panel, "Define / Edit…");
+            Host.Press(_panel, "Define / Edit…");
             RhinoObject stiff = Select(_doc.Objects.Find(_doc.Objects.AddCurve(new LineCurve(new Point3d(5500, 500, 300), new Point3d(7000, 500, 300)))));
-            Press(_panel, "Define / Edit…");
+            Host.Press(_panel, "Define / Edit…");
 
             Assert.Equal(("plate", "bottom", 0.7, 0.2, 0.5, 1.0), seen[0]);
             Assert.StartsWith($"p = {F(P, "0.0")} kN/m²   req {F(Math.Round(T, 2), "0.###")} mm", results[0]);
@@ -237,16 +212,16 @@ namespace CyroNia.Tests
             Open(Boat("Zephyr", Plate("Bottom")));
             RhinoObject ro = Select(AddPlate(5800, 7000, 200));      // 1.2 m long where 1.0 m is stored
             var lines = new List<string>();
-            OnDialog = d => { lines.AddRange(d.Children.OfType<CheckBox>().Select(c => c.Text)); Press(d, "OK"); };
+            OnDialog = d => { lines.AddRange(d.Children.OfType<CheckBox>().Select(c => c.Text)); Host.Press(d, "OK"); };
             _panel.Children.OfType<DropDown>().ElementAt(1).SelectedIndex = 0;      // the element drop-down: "Bottom"
-            Press(_panel, "Link");
+            Host.Press(_panel, "Link");
 
             Assert.Equal(new[] { "Long side l: 1 → 1.2 m" }, lines);
             Assert.Equal("Bottom", ro.Attributes.GetUserString(Tag));
             Assert.Equal(("✓", "1.2"), (Rows[0].Linked, Rows[0].Span));
             Assert.Equal(1.2, (double)El(OnDisk(), "Bottom")["span"]);
 
-            Press(_panel, "Unlink");
+            Host.Press(_panel, "Unlink");
             Assert.Null(ro.Attributes.GetUserString(Tag));
             Assert.Equal("", Rows[0].Linked);
         }
@@ -268,7 +243,7 @@ namespace CyroNia.Tests
                 var boxes = d.Children.OfType<CheckBox>().ToList();
                 lines.AddRange(boxes.Select(c => c.Text));
                 boxes.First(c => c.Text.StartsWith("z0")).Checked = false;
-                Press(d, "OK");
+                Host.Press(d, "OK");
             };
             Menu("More ▾", "Re-check from model");
 
@@ -298,7 +273,7 @@ namespace CyroNia.Tests
             // req_t = T = 5.81 mm; the stock list 3, 4, 5, 6, 8 … gives 6 mm.
             Open(Boat("Zephyr", Plate("Bottom", 20), Plate("Blank")));
             ScantlingSettings.AutoStandardThickness = true;          // Calculate fills blank thicknesses only
-            Press(_panel, "Calculate all");
+            Host.Press(_panel, "Calculate all");
             JsonNode saved = OnDisk();
             Assert.Equal((20.0, 6.0), ((double)El(saved, "Bottom")["actual_t"], (double)El(saved, "Blank")["actual_t"]));
 
