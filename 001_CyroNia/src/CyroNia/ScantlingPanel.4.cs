@@ -307,10 +307,7 @@ namespace CyroNia
         /// </summary>
         public static (string text, bool failed) EngineCheckOne(JsonNode proj, JsonObject el)
         {
-            var projClone = JsonNode.Parse(proj.ToJsonString()).AsObject();
-            projClone["elements"] = new JsonArray { JsonNode.Parse(el.ToJsonString()) };
-            ProjectResult res = ScantlingEngine.Run(ProjectJson.FromJson(projClone.ToJsonString()));
-            var er = res.ElementResults.FirstOrDefault();
+            ElementResult er = RunOne(proj, el);
             if (er == null) return ("no result", false);
             double p = er.Pressures.Count > 0 ? er.Pressures.Max(kv => kv.Value) : 0;
             CheckResult w = Worst(er.Checks);
@@ -319,6 +316,14 @@ namespace CyroNia
                           (w.Utilisation.HasValue ? $"{w.Utilisation.Value * 100:0}%" : "built value not entered") +
                           $"   ({w.Name})";
             return (text, er.Checks.Any(c => c.Passes == false));
+        }
+
+        /// <summary>The engine on the project with this element as its only one.</summary>
+        private static ElementResult RunOne(JsonNode proj, JsonObject el)
+        {
+            var clone = JsonNode.Parse(proj.ToJsonString()).AsObject();
+            clone["elements"] = new JsonArray { JsonNode.Parse(el.ToJsonString()) };
+            return ScantlingEngine.Run(ProjectJson.FromJson(clone.ToJsonString())).ElementResults.FirstOrDefault();
         }
 
         /// <summary>
@@ -353,9 +358,7 @@ namespace CyroNia
                 probe["area"] = area;
                 probe["xL"] = Math.Round(_L > 0 ? (pt.X * k - OriginX) / _L : 0.5, 4);
                 probe["z0"] = Math.Round(z0, 3);
-                var clone = JsonNode.Parse(_proj.ToJsonString()).AsObject();
-                clone["elements"] = new JsonArray { probe };
-                var er = ScantlingEngine.Run(ProjectJson.FromJson(clone.ToJsonString())).ElementResults.FirstOrDefault();
+                ElementResult er = RunOne(_proj, probe);
                 if (er == null || er.Pressures.Count == 0) { RhinoApp.WriteLine($"No pressure for area '{area}' here."); continue; }
                 double p = er.Pressures.Max(kv => kv.Value);
                 string text = $"p = {p:0.0} kN/m² ({area})";
