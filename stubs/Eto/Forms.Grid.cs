@@ -1,4 +1,4 @@
-// Stand-in for Eto.Forms GridView, headless: it keeps its rows, columns and selection, and reads cells by property name.
+// Stand-in for Eto.Forms GridView, headless: it keeps its rows, columns and selection; a cell names the row property it shows.
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 
@@ -6,34 +6,14 @@ namespace Eto.Forms
 {
     public enum GridLines { None, Horizontal, Vertical, Both }
 
-    public interface IIndirectBinding<T>
-    {
-        T GetValue(object dataItem);
-    }
-
-    /// <summary>Reads the named public property of a row object.</summary>
-    public class PropertyBinding<T> : IIndirectBinding<T>
-    {
-        public PropertyBinding(string property) { Property = property; }
-        public string Property { get; }
-
-        public T GetValue(object dataItem)
-        {
-            var v = dataItem?.GetType().GetProperty(Property)?.GetValue(dataItem);
-            return v is T t ? t : v == null ? default : (T)Convert.ChangeType(v, typeof(T));
-        }
-    }
-
     public abstract class Cell { }
 
-    public abstract class SingleValueCell<T> : Cell
+    public class TextBoxCell : Cell
     {
-        public IIndirectBinding<T> Binding { get; set; }
-    }
+        public TextBoxCell(string property) { Property = property; }
 
-    public class TextBoxCell : SingleValueCell<string>
-    {
-        public TextBoxCell(string property) { Binding = new PropertyBinding<string>(property); }
+        /// <summary>The row object's property the cell shows.</summary>
+        public string Property { get; }
     }
 
     public class GridColumn : Widget

@@ -4,13 +4,7 @@ using System.Collections.Specialized;
 
 namespace Eto.Forms
 {
-    public interface IListItem
-    {
-        string Text { get; set; }
-        string Key { get; }
-    }
-
-    public class ListItem : IListItem
+    public class ListItem
     {
         string _key;
         public string Text { get; set; }
@@ -18,7 +12,7 @@ namespace Eto.Forms
         public override string ToString() => Text;
     }
 
-    public class ListItemCollection : ObservableCollection<IListItem>
+    public class ListItemCollection : ObservableCollection<ListItem>
     {
         public void Add(string text) => Add(new ListItem { Text = text });
     }

@@ -99,9 +99,9 @@ namespace Rhino.Geometry
 
     public class BrepLoop
     {
-        internal BrepLoop(List<BrepTrim> trims) => Trims = new BrepTrimList(trims);
+        internal BrepLoop(List<BrepTrim> trims) => Trims = trims;
 
-        public BrepTrimList Trims { get; }
+        public IReadOnlyList<BrepTrim> Trims { get; }
     }
 
     public class BrepTrim
@@ -125,8 +125,8 @@ namespace Rhino.Geometry
             Build();
         }
 
-        public BrepFaceList Faces { get; private set; }
-        public BrepEdgeList Edges { get; private set; }
+        public IReadOnlyList<BrepFace> Faces { get; private set; }
+        public IReadOnlyList<BrepEdge> Edges { get; private set; }
 
         private void Build()
         {
@@ -164,8 +164,8 @@ namespace Rhino.Geometry
                 face.Plane = Shapes.PlaneOf(face.Ring(0));
                 faces.Add(face);
             }
-            Faces = new BrepFaceList(faces);
-            Edges = new BrepEdgeList(edges);
+            Faces = faces;
+            Edges = edges;
         }
 
         /// <summary>Closed: every edge joins exactly two faces.</summary>
@@ -394,40 +394,5 @@ namespace Rhino.Geometry
             double v = brep.Faces.Sum(f => f.Moments().A * ((f.Plane.Origin - r) * f.Plane.ZAxis)) / 3;
             return new VolumeMassProperties { Volume = Math.Abs(v) };
         }
-    }
-}
-
-namespace Rhino.Geometry.Collections
-{
-    using System.Collections;
-
-    public class BrepFaceList : IEnumerable<BrepFace>
-    {
-        private readonly List<BrepFace> _items;
-        internal BrepFaceList(List<BrepFace> items) => _items = items;
-        public int Count => _items.Count;
-        public BrepFace this[int index] => _items[index];
-        public IEnumerator<BrepFace> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
-    public class BrepEdgeList : IEnumerable<BrepEdge>
-    {
-        private readonly List<BrepEdge> _items;
-        internal BrepEdgeList(List<BrepEdge> items) => _items = items;
-        public int Count => _items.Count;
-        public BrepEdge this[int index] => _items[index];
-        public IEnumerator<BrepEdge> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
-    public class BrepTrimList : IEnumerable<BrepTrim>
-    {
-        private readonly List<BrepTrim> _items;
-        internal BrepTrimList(List<BrepTrim> items) => _items = items;
-        public int Count => _items.Count;
-        public BrepTrim this[int index] => _items[index];
-        public IEnumerator<BrepTrim> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

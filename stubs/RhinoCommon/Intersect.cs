@@ -10,22 +10,21 @@ namespace Rhino.Geometry.Intersect
         {
             if (curve == null) return null;
             var hits = new CurveIntersections();
-            void Hit(Point3d p, double t)
+            void Hit(Point3d p)
             {
-                if (hits.Count == 0 || hits[hits.Count - 1].PointA.DistanceTo(p) > tolerance)
-                    hits.Events.Add(new IntersectionEvent { PointA = p, PointB = p, ParameterA = t });
+                if (hits.Events.Count == 0 || hits.Events[^1].PointA.DistanceTo(p) > tolerance)
+                    hits.Events.Add(new IntersectionEvent { PointA = p });
             }
             List<Point3d> p = curve.P;
             for (int i = 0; i < p.Count; i++)
             {
                 double d0 = plane.DistanceTo(p[i]);
-                if (Math.Abs(d0) <= tolerance) Hit(p[i], curve.T[i]);
+                if (Math.Abs(d0) <= tolerance) Hit(p[i]);
                 if (i + 1 == p.Count) break;
                 double d1 = plane.DistanceTo(p[i + 1]);
                 if (d0 < -tolerance && d1 > tolerance || d0 > tolerance && d1 < -tolerance)
                 {
-                    double f = d0 / (d0 - d1);
-                    Hit(p[i] + (p[i + 1] - p[i]) * f, curve.T[i] + f * (curve.T[i + 1] - curve.T[i]));
+                    Hit(p[i] + (p[i + 1] - p[i]) * (d0 / (d0 - d1)));
                 }
             }
             return hits;
@@ -35,16 +34,12 @@ namespace Rhino.Geometry.Intersect
     public class IntersectionEvent
     {
         public Point3d PointA { get; internal set; }
-        public Point3d PointB { get; internal set; }
-        public double ParameterA { get; internal set; }
     }
 
     public class CurveIntersections : IEnumerable<IntersectionEvent>
     {
         internal readonly List<IntersectionEvent> Events = new List<IntersectionEvent>();
 
-        public int Count => Events.Count;
-        public IntersectionEvent this[int index] => Events[index];
         public IEnumerator<IntersectionEvent> GetEnumerator() => Events.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

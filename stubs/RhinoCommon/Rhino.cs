@@ -49,10 +49,8 @@ namespace Rhino
     {
         private static readonly Queue<string> Typed = new Queue<string>();
 
-        /// <summary>Raised by <see cref="RaiseIdle"/>; a host calls that when it has nothing else to do.</summary>
+        /// <summary>Raised when the host has nothing else to do; the host here never is idle.</summary>
         public static event EventHandler Idle;
-
-        public static void RaiseIdle() => Idle?.Invoke(null, EventArgs.Empty);
 
         public static void WriteLine(string message) => Console.WriteLine(message);
 
