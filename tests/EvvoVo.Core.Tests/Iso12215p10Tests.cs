@@ -115,5 +115,28 @@ namespace EvvoVo.Core.Tests
                 Assert.Equal(mC * 1e6 / (300 * 1000.0), cc.Required, 0);  // N/mm²
             }
         }
+
+        [Fact]
+        public void Sailing_catamaran_glc4_root_moment_against_the_section_and_no_glc6_shear()
+        {
+            var p = Catamaran();
+            p.Crossbeams = new List<Crossbeam>
+            {
+                new Crossbeam { Name = "Forward beam", BbhiM = 4.5, XStarM = 7, EiHoriz = 420, SmCm3 = 300, AwCm2 = 20 },
+                new Crossbeam { Name = "Aft beam", BbhiM = 4.5, XStarM = 1, EiHoriz = 300, SmCm3 = 300, AwCm2 = 20 },
+            };
+            p.Vessel.FbXM = 4;
+            p.Vessel.Overhangs = new List<Overhang> { new Overhang { Name = "Forward, hull", LM = 4, DM = 0.8, BM = 1.5 } };
+            var gl = IsoEngine.RunProject(p).GlobalLoads;
+
+            // F_B = 9,81·7/2 split evenly between x* = 7 and 1 about x = 4; M = R_A·L_FOH on the forward beam.
+            var root = gl.Checks.Single(c => c.Name == "GLC 4 — Forward, hull overhang root moment");
+            Assert.Equal(9.81 * 7 / 2 / 2 * 4, root.Required, 0.01);
+            double sig = root.Required * 1e6 / (300 * 1000.0), sd = (double)root.Detail["σd [N/mm²]"];
+            Assert.Equal(sig / sd, root.Utilisation!.Value, 0.005);
+            Assert.Equal(sig <= sd, root.Passes);
+            // Table 11: no GLC 6 on a sailing craft, so no per-beam GLC 6 shear either.
+            Assert.DoesNotContain(gl.Checks, c => c.Name.Contains("GLC 6"));
+        }
     }
 }

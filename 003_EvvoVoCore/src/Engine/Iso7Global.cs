@@ -370,7 +370,7 @@ namespace EvvoVo.Core.Engine
                 }
 
                 // GLC 6 — shear stress from F on the web area.
-                if (cb.AwCm2 > 0)
+                if (cb.AwCm2 > 0 && fShearKn > 0)
                 {
                     double tau = fShearKn * 1000.0 / (cb.AwCm2 * 100.0);
                     var cS = new CheckResult { Name = nm + " — GLC 6 shear stress", Quantity = "stress", Unit = "N/mm²",
@@ -469,7 +469,7 @@ namespace EvvoVo.Core.Engine
                 if (sup.SmCm3 > 0)
                 {
                     double sig = mRoot * 1e6 / (sup.SmCm3 * 1000.0);
-                    mc.Actual = Math.Round(sD, 1); mc.Detail["σ [N/mm²]"] = Math.Round(sig, 1); mc.Detail["σd [N/mm²]"] = Math.Round(sD, 1);
+                    mc.Actual = Math.Round(sD * sup.SmCm3 / 1000.0, 2); mc.Detail["σ [N/mm²]"] = Math.Round(sig, 1); mc.Detail["σd [N/mm²]"] = Math.Round(sD, 1);
                     mc.Detail["σd basis"] = basis;
                     mc.Notes.Add("σ = M/SM = " + F(sig) + " N/mm² against σd = " + F(sD) + " N/mm² (Table 12). The section modulus is the cross structure's, which is what carries the reaction — the hull girder's own section at the overhang root is a separate check this tool does not hold a section for.");
                 }
