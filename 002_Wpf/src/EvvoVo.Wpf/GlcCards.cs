@@ -202,7 +202,7 @@ namespace EvvoVo.Wpf
             list.Add(g3);
 
             // ---------------------------------------------------------------- GLC 4
-            var poleT = Find(g, "overhang exemption");
+            var poleT = Find(g, "GLC 4 — pitchpoling, overhang exemption");
             var poleF = Find(g, "buoyancy reactions");
             var poleM = FindAll(g, "overhang root moment");
             bool poleExempt = poleT is not null && poleT.Required > 0.5;
@@ -266,10 +266,11 @@ namespace EvvoVo.Wpf
             {
                 g4.Results.Add(new GlcLine("F_B", F(poleF.Required) + " kN — " + poleF.Expr));
                 foreach (var b in poleM)
-                    g4.Results.Add(new GlcLine(b.Name ?? "root", "M = " + F(b.Required) + " kNm" +
-                        (b.Detail is not null && b.Detail.ContainsKey("σ [N/mm²]") ? $",  σ = {b.Detail["σ [N/mm²]"]} N/mm²" : "")));
+                    if ((b.Name ?? "").StartsWith("GLC 4", System.StringComparison.Ordinal))
+                        g4.Results.Add(new GlcLine(b.Name ?? "root", "M = " + F(b.Required) + " kNm" +
+                            (b.Detail is not null && b.Detail.ContainsKey("σ [N/mm²]") ? $",  σ = {b.Detail["σ [N/mm²]"]} N/mm²" : "")));
             }
-            else g4.Results.Add(new GlcLine("Status", Note(g, "GLC 4")));
+            else g4.Results.Add(new GlcLine("Status", Note(g, "GLC 4 (longitudinal broaching")));
             list.Add(g4);
 
             // ---------------------------------------------------------------- GLC 5

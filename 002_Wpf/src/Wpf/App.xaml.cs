@@ -68,5 +68,6 @@ public partial class App : Application
     {
         if (!Licensing.ControlLicense()) { Shutdown(); return; }
         base.OnStartup(e);
+        new MainWindow().Show();
     }
 }

@@ -44,7 +44,9 @@ public partial class ResultsView : UserControl, IProjectView
 
         Grid.ItemsSource = rows;
 
-        string factorText = _project.IsRina
+        string factorText = _project.IsIso
+            ? $"σd(plate) = {res.MaterialFactor:0.0} N/mm²"
+            : _project.IsRina
             ? $"K = {res.MaterialFactor:0.000}"
             : $"f1 = {res.MaterialFactor:0.000}, C_W = {res.WaveCoefficient:0.00}";
 
@@ -54,7 +56,7 @@ public partial class ResultsView : UserControl, IProjectView
               (matFails > 0 ? $", {matFails} FAIL" : "")
             : "";
 
-        Summary.Text = $"a_cg = {res.AcgG:0.000} g    {factorText}    |    {rows.Count} checks, {res.NExceeded} exceeded{matText}";
+        Summary.Text = $"{(_project.IsIso ? "n_CG" : "a_cg")} = {res.AcgG:0.000} g    {factorText}    |    {rows.Count} checks, {res.NExceeded} exceeded{matText}";
 
         void Add(string el, CheckResult c)
         {

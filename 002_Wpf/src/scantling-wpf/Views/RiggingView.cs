@@ -501,6 +501,7 @@ namespace EvvoVo.Wpf
                 if ((i.Content?.ToString() ?? "") == (value ?? ""))
                 { c.SelectedItem = i; return; }
             c.SelectedItem = null;
+            if (c.IsEditable) c.Text = value ?? "";
         }
         private static string Combo(ComboBox c, string fallback) =>
             (c.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? (string.IsNullOrWhiteSpace(c.Text) ? fallback : c.Text);

@@ -93,6 +93,7 @@ public partial class LongitudinalView : UserControl, IProjectView
     public void Bind(Project p)
     {
         _project = p;
+        _glcCases = null;
         Enable.IsChecked = p.RinaLsCheck;
         Wf.Text = S(p.RinaLsWfCm3);
         Wp.Text = S(p.RinaLsWpCm3);
