@@ -91,7 +91,7 @@ namespace Rhino.DocObjects
         {
             if (Document == null || Selected == on) return 0;
             Selected = on;
-            Document.OnSelect(new[] { this }, on);
+            Document.OnSelect(on);
             return 1;
         }
     }
@@ -136,15 +136,13 @@ namespace Rhino.DocObjects
 
     public class RhinoObjectSelectionEventArgs : EventArgs
     {
-        internal RhinoObjectSelectionEventArgs(RhinoDoc doc, RhinoObject[] objects, bool selected)
+        internal RhinoObjectSelectionEventArgs(RhinoDoc doc, bool selected)
         {
             Document = doc;
-            RhinoObjects = objects;
             Selected = selected;
         }
 
         public RhinoDoc Document { get; }
-        public RhinoObject[] RhinoObjects { get; }
         public bool Selected { get; }
     }
 

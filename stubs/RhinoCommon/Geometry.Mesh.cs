@@ -71,12 +71,6 @@ namespace Rhino.Geometry.Collections
         internal readonly List<Point3d> L = new List<Point3d>();
 
         public int Count => L.Count;
-
-        public int Add(double x, double y, double z)
-        {
-            L.Add(new Point3d(x, y, z));
-            return L.Count - 1;
-        }
     }
 
     public class MeshFaceList
@@ -84,15 +78,6 @@ namespace Rhino.Geometry.Collections
         internal readonly List<int[]> L = new List<int[]>();
 
         public int Count => L.Count;
-
-        public int AddFace(int vertex1, int vertex2, int vertex3) => AddFace(vertex1, vertex2, vertex3, vertex3);
-
-        /// <summary>A quad; a triangle repeats its third vertex, as Rhino stores it.</summary>
-        public int AddFace(int vertex1, int vertex2, int vertex3, int vertex4)
-        {
-            L.Add(new[] { vertex1, vertex2, vertex3, vertex4 });
-            return L.Count - 1;
-        }
     }
 
     public class MeshFaceNormalList

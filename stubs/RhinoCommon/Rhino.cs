@@ -124,8 +124,8 @@ namespace Rhino
         public static event EventHandler<RhinoObjectSelectionEventArgs> DeselectObjects;
         public static event EventHandler<RhinoDeselectAllObjectsEventArgs> DeselectAllObjects;
 
-        internal void OnSelect(RhinoObject[] objects, bool selected) =>
-            (selected ? SelectObjects : DeselectObjects)?.Invoke(this, new RhinoObjectSelectionEventArgs(this, objects, selected));
+        internal void OnSelect(bool selected) =>
+            (selected ? SelectObjects : DeselectObjects)?.Invoke(this, new RhinoObjectSelectionEventArgs(this, selected));
 
         internal void OnDeselectAll(int count) =>
             DeselectAllObjects?.Invoke(this, new RhinoDeselectAllObjectsEventArgs(this, count));

@@ -34,10 +34,6 @@ namespace Rhino.DocObjects.Tables
         public Guid AddCurve(Curve curve, ObjectAttributes attributes) => Add(curve, attributes);
         public Guid AddBrep(Brep brep) => Add(brep, null);
         public Guid AddBrep(Brep brep, ObjectAttributes attributes) => Add(brep, attributes);
-        public Guid AddExtrusion(Extrusion extrusion) => Add(extrusion, null);
-        public Guid AddExtrusion(Extrusion extrusion, ObjectAttributes attributes) => Add(extrusion, attributes);
-        public Guid AddMesh(Mesh mesh) => Add(mesh, null);
-        public Guid AddMesh(Mesh mesh, ObjectAttributes attributes) => Add(mesh, attributes);
         public Guid AddTextDot(TextDot dot) => Add(dot, null);
         public Guid AddText(TextEntity text, ObjectAttributes attributes) => Add(text, attributes);
 
@@ -163,9 +159,6 @@ namespace Rhino.DocObjects.Tables
             if (!_groups[groupIndex].Members.Contains(objectId)) _groups[groupIndex].Members.Add(objectId);
             return true;
         }
-
-        public RhinoObject[] GroupMembers(int groupIndex) =>
-            _groups[groupIndex].Members.Select(_doc.Objects.Find).Where(o => o != null).ToArray();
     }
 
     public class DimStyleTable
