@@ -96,7 +96,8 @@ namespace EvvoVo.Wpf
         void SyncProject()
         {
             if (_project == null) return;
-            foreach (var v in _views.Values) v.Commit(_project);
+            // Pages not on screen were committed when left; only the one shown holds newer edits.
+            if (_current != null) _current.Commit(_project);
             _project.Elements = _elements.ToList();
         }
 
