@@ -121,6 +121,14 @@ namespace EvvoVo.Core.Tests
             Assert.Equal((3 + 0.02 * 20) / Math.Sqrt(215 / 240.0), (double)plate.Detail["min_thickness [2.1]"], 0.01);
             // Stiffener [3.1] eq.4: Z = m·s·l²·p/σ with m = 85, σ = 200·f1.
             Assert.Equal(85 * 0.6 * 1.5 * 1.5 * pw / (200 * f1), Check(r, "Stf", "Stf (Z)").Required, 0.01);
+
+            // Slamming [2.3] curvature factor c_c = 1 − 0,5·s/r: a radius of four spacings gives 0,875.
+            p.Elements.Add(new Element { Name = "Btm", Kind = "plate", Area = "bottom", XL = 0.5, Spacing = 0.5, Span = 1.0 });
+            p.Elements.Add(new Element { Name = "BtmR", Kind = "plate", Area = "bottom", XL = 0.5, Spacing = 0.5, Span = 1.0, Extra = X("{\"r_curv\":2}") });
+            r = ScantlingEngine.Run(p);
+            double flat = (double)Check(r, "Btm", "Btm").Detail["slamming [2.3]"];
+            Assert.True(flat > 0);
+            Assert.Equal(0.875 * flat, (double)Check(r, "BtmR", "BtmR").Detail["slamming [2.3]"], 0.01);
         }
 
         [Fact]

@@ -120,7 +120,7 @@ namespace EvvoVo.Core.Scantlings
             double aspect = s > 0 ? spacing / s : 1.0;
             double c = Math.Pow(1.1 - 0.25 * aspect, 2);
             c = Math.Max(0.72, Math.Min(1.0, c));
-            double rel = rCurv > 0 ? 1 - 0.5 * (rCurv / spacing) : 1.0;
+            double rel = rCurv > 0 ? 1 - 0.5 * (spacing / rCurv) : 1.0;
             double sigma = (IsSteel ? 160.0 : 200.0) * F1;
             return PlateCoeff * c * rel * spacing * Math.Sqrt(pSl) / Math.Sqrt(sigma);
         }
