@@ -152,6 +152,19 @@ namespace CyroNia.Tests
                 Assert.Equal(r.Pressure?.ToString("0.#"), row.Pressure);
                 Assert.Equal("✓", row.Linked);
             }
+
+            // three at once again: monolithic chosen for the laminated three, and 4 typed over the "(varies)" that hides the first window's 4
+            OnGlazing = d =>
+            {
+                CalcBox held = Host.After<CalcBox>(d, "Sides held (2/3/4):");
+                Assert.True(held.IsVaries);
+                Enter(held, "4");
+                d.Children.OfType<RadioButton>().First(r => r.Text == "Monolithic").Checked = true;
+                Host.Press(d, "OK (save)");
+            };
+            try { Host.Press(p, "Define / Edit…"); }
+            finally { OnGlazing = null; }
+            Assert.All(Saved(path)["glazing"].AsArray(), g => Assert.Equal(("monolithic", 4), ((string)g["construction"], (int)g["held_sides"])));
         }
 
         // ---- job 13 ----
@@ -225,28 +238,40 @@ namespace CyroNia.Tests
                   "vessel": { "name": "Tender 10", "L": 10, "T": 0.6, "D": 1.6 },
                   "glazing": [
                     { "name": "Side light", "area": "area_1", "material": "PMMA", "b_mm": 400, "a_mm": 700 },
-                    { "name": "Deck hatch", "area": "area_2a", "material": "PC", "b_mm": 500, "a_mm": 500 } ] }
+                    { "name": "Deck hatch", "area": "area_2a", "material": "PC", "b_mm": 500, "a_mm": 500 },
+                    { "name": "Windscreen", "area": "area_3", "material": "PC", "b_mm": 300, "a_mm": 600 } ] }
                 """);
             ScantlingPanel p = OpenPanel(path);
             RhinoDoc doc = RhinoDoc.ActiveDoc;
             Guid side = Pane(doc, new Point3d(3000, 1750, 700), new Vector3d(700, 0, 0), new Vector3d(0, 0, 400));
             Guid hatch = Pane(doc, new Point3d(6000, -250, 1600), new Vector3d(500, 0, 0), new Vector3d(0, 500, 0));
+            // a 10 mm solid pane facing forward
+            Guid screen = doc.Objects.AddBrep(Extrusion.Create(new PolylineCurve(new[] { new Point3d(7000, -300, 1700),
+                new Point3d(7000, 300, 1700), new Point3d(7000, 300, 2000), new Point3d(7000, -300, 2000), new Point3d(7000, -300, 1700) }), 10, true).ToBrep());
             doc.Objects.Find(side).Attributes.SetUserString(Key, "Side light");
             doc.Objects.Find(hatch).Attributes.SetUserString(Key, "Deck hatch");
-            doc.Objects.UnselectAll();                       // Enter at the backdrop prompt: windows only
+            doc.Objects.Find(screen).Attributes.SetUserString(Key, "Windscreen");
+            // the backdrop picked: an open deck sheet facing up
+            Guid deck = Pane(doc, new Point3d(0, -1750, 1500), new Vector3d(10000, 0, 0), new Vector3d(0, 3500, 0));
+            doc.Objects.UnselectAll();
+            doc.Objects.Select(deck);
 
             RhinoApp.SendKeystrokes("0,-5000,0", true);      // top-left corner of the plan
             string said = Host.Printed(() => Tools(p, "Generate 2-D glazing drawing…"));
 
-            Assert.Contains("Window plan drawn — 2 window(s) in 2 view(s)", said);
-            // the panes keep their size in the views they face: 2·(700 + 400) + 4·500 of outline
+            Assert.Contains("Window plan drawn — 3 window(s) in 3 view(s)", said);
+            // the panes keep their size in the views they face: 2·(700 + 400) + 4·500, and both faces of the
+            // solid pane, 2·2·(600 + 300), of outline
             var wins = OnLayer(doc, "Valvivel::Glazing plan::Windows").Select(o => o.Geometry).OfType<Curve>().ToList();
-            Assert.Equal(4200, wins.Sum(c => c.GetLength()), 6);
-            Assert.Single(OnLayer(doc, "Valvivel::Glazing plan::Waterline"));   // the side view only
+            Assert.Equal(7800, wins.Sum(c => c.GetLength()), 6);
+            // the deck sheet: edge-on in the side view (2·10000) and the forward view (2·3500), whole in the plan it faces
+            Assert.Equal(2 * 10000 + 2 * 3500 + 2 * (10000 + 3500),
+                OnLayer(doc, "Valvivel::Glazing plan::Background").Select(o => o.Geometry).OfType<Curve>().Sum(c => c.GetLength()), 6);
+            Assert.Equal(2, OnLayer(doc, "Valvivel::Glazing plan::Waterline").Count());   // the side and forward views, not the plan
             Assert.Single(OnLayer(doc, "Valvivel::Glazing plan::Sheet"));
             var notes = OnLayer(doc, "Valvivel::Glazing plan::Annotation").Select(o => o.Geometry)
                 .OfType<TextEntity>().Select(t => t.PlainText).ToList();
-            foreach (string s in new[] { "Side light", "Deck hatch", "WINDOW PLAN", "TENDER 10", "STARBOARD SIDE", "DECK PLAN", "1", "2" })
+            foreach (string s in new[] { "Side light", "Deck hatch", "Windscreen", "WINDOW PLAN", "TENDER 10", "STARBOARD SIDE", "FORWARD VIEW", "DECK PLAN", "1", "2", "3" })
                 Assert.Contains(s, notes);
         }
 

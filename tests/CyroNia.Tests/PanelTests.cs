@@ -204,6 +204,21 @@ namespace CyroNia.Tests
             Assert.Equal(("plate", 0.5, 1.0, 0.7), ((string)p["kind"], (double)p["spacing"], (double)p["span"], (double)p["xL"]));
             Assert.Equal(("stiffener", 1.5), ((string)s["kind"], (double)s["span"]));
             Assert.Equal("1.5", stiff.Attributes.GetUserString("nscant_span"));
+
+            // a new stiffener and a new 2 mm plate at once, the kind left as the first one's: the plate is
+            // previewed as a plate, so the live verdict is the one its saved element gives
+            RhinoObject stiff2 = _doc.Objects.Find(_doc.Objects.AddCurve(new LineCurve(new Point3d(2500, 500, 300), new Point3d(4000, 500, 300))));
+            RhinoObject slab = _doc.Objects.Find(_doc.Objects.AddBrep(Extrusion.Create(new PolylineCurve(new[]
+                { new Point3d(2000, -200, 200), new Point3d(3000, -200, 200), new Point3d(3000, 200, 200), new Point3d(2000, 200, 200), new Point3d(2000, -200, 200) }), 2, true).ToBrep()));
+            _doc.Objects.UnselectAll();
+            _doc.Objects.Select(stiff2.Id);
+            _doc.Objects.Select(slab.Id);
+            results.Clear();
+            Host.Press(_panel, "Define / Edit…");
+            JsonNode proj = OnDisk();
+            var (text, failed) = ScantlingPanel.EngineCheckOne(proj, El(proj, slab.Attributes.GetUserString(Tag)).AsObject());
+            Assert.True(failed);
+            Assert.StartsWith("1 of 2 element(s) exceed  —  first: " + text[..text.LastIndexOf("   (")], results.Single());   // the name is given on save
         }
 
         [Fact]

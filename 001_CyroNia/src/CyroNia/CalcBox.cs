@@ -79,7 +79,7 @@ namespace CyroNia
             set
             {
                 var clamped = Clamp(value);
-                var changed = Math.Abs(clamped - _value) > 1e-12;
+                var changed = _varies || Math.Abs(clamped - _value) > 1e-12;   // leaving "(varies)" is a change, even to the hidden value
                 _value = clamped;
                 ClearVaries();
                 _updating = true;

@@ -1062,7 +1062,8 @@ public class ElementDialog : Dialog<bool>
             var written = new HashSet<string>(StringComparer.Ordinal);
             if (_autoPull && obj != null)
             {
-                var g = new JsonObject { ["kind"] = Sel(_kind, "plate"), ["area"] = Sel(_area, "bottom") };
+                var g = new JsonObject { ["kind"] = shared.Contains("kind") ? Sel(_kind, "plate") : S(el["kind"], Sel(_kind, "plate")),
+                                         ["area"] = shared.Contains("area") ? Sel(_area, "bottom") : S(el["area"], Sel(_area, "bottom")) };
                 if (ScantlingPanel.ExtractGeom(obj, g, _L, FrameSpacing()))
                 {
                     foreach (string f in new[] { "xL", "z0", "span", "S", "actual_t", "web_hw_mm", "web_tw_mm", "curvature_h" })

@@ -159,7 +159,7 @@ public class GlazingDialog : Dialog<bool>
             Orientation = Orientation.Horizontal,
             Spacing = 12,
             VerticalContentAlignment = VerticalAlignment.Center,
-            Items = { _mono, _lam },
+            Items = { _mono, _lam, VariesTag(_mono) },
         });
         form.AddRow(_lblPlies, W(_plies));
         form.AddRow(_lblInter, W(_inter));
@@ -549,7 +549,7 @@ public class GlazingDialog : Dialog<bool>
         [_area] = new[] { "area" }, [_front] = new[] { "front" },
         [_mat] = new[] { "material" }, [_shape] = new[] { "shape" }, [_edge] = new[] { "edge" },
         [_b] = new[] { "b_mm" }, [_a] = new[] { "a_mm" }, [_crown] = new[] { "crown_mm" },
-        [_held] = new[] { "held_sides" }, [_t] = new[] { "t_mm" },
+        [_held] = new[] { "held_sides" }, [_t] = new[] { "t_mm" }, [_mono] = new[] { "construction" },
         [_plies] = new[] { "plies" }, [_inter] = new[] { "interlayer_mm" }, [_plyDiff] = new[] { "ply_diff_mm" },
         [_colour] = new[] { "colour" }, [_buildUp] = new[] { "build_up" }, [_notes] = new[] { "notes" },
     };
@@ -633,6 +633,7 @@ public class GlazingDialog : Dialog<bool>
         foreach (var tb in new[] { _colour, _buildUp, _notes })
             Track(tb, a => tb.TextChanged += (_, _) => a());
         Track(_front, a => _front.CheckedChanged += (_, _) => a());
+        Track(_mono, a => { _mono.CheckedChanged += (_, _) => a(); _lam.CheckedChanged += (_, _) => a(); });
     }
 
     /// <summary>Result box: the check for the one open window, or — with several

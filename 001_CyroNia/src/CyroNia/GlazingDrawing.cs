@@ -108,7 +108,7 @@ internal static class GlazingDrawing
                     HalfMin = 0.5 * Math.Min(bb.Max.X - bb.Min.X, bb.Max.Y - bb.Min.Y) });
             }
             foreach (GeometryBase g in backdrop)
-                foreach (Curve b in VisibleOutline(g, pl.Normal))
+                foreach (Curve b in VisibleOutline(g, -pl.Normal))   // the viewer looks against the plane's normal
                     if (b.Transform(fix)) sh.Back.Add(b);
             if (sh.Windows.Count == 0) continue;
             sh.Box = BBox(sh.Windows.Concat(sh.Back).ToList());
@@ -470,8 +470,8 @@ internal static class GlazingDrawing
         return bb;
     }
 
-    // The direction a window faces, as the summed absolute normals of its faces: a flat pane's normal
-    // lies along one axis, so that axis dominates.
+    // The direction a window faces, as the summed absolute normals of its faces, a brep's each weighted
+    // by its area: a pane's broad faces lie across one axis, so that axis dominates.
     private static Vector3d AxisWeights(GeometryBase g, BoundingBox bb)
     {
         var w = Vector3d.Zero;
@@ -481,14 +481,14 @@ internal static class GlazingDrawing
                 foreach (BrepFace f in b.Faces)
                 {
                     Vector3d n = f.NormalAt(f.Domain(0).Mid, f.Domain(1).Mid);
-                    w += Abs(n);
+                    w += Abs(n) * (AreaMassProperties.Compute(f.DuplicateFace(false))?.Area ?? 0);
                 }
                 break;
             case Extrusion e:
                 {
                     Brep? b = e.ToBrep();
                     if (b is not null) foreach (BrepFace f in b.Faces)
-                            { Vector3d n = f.NormalAt(f.Domain(0).Mid, f.Domain(1).Mid); w += Abs(n); }
+                            { Vector3d n = f.NormalAt(f.Domain(0).Mid, f.Domain(1).Mid); w += Abs(n) * (AreaMassProperties.Compute(f.DuplicateFace(false))?.Area ?? 0); }
                     break;
                 }
             case Surface s:
