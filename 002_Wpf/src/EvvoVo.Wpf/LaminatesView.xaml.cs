@@ -23,6 +23,7 @@ public partial class LaminatesView : UserControl, IProjectView
     readonly ObservableCollection<Row> _rows = new();
     Project? _project;
     CompositeLibrary? _library;
+    List<string> _libraryNotes = new();   // the library-wide notes, shown when no row is selected
 
     void BuildColumns()
     {
@@ -84,7 +85,7 @@ public partial class LaminatesView : UserControl, IProjectView
             if (r.Spec != null)
                 foreach (var n in r.Spec.Notes.Distinct())
                     notes.Add($"{r.Name}: {n}");
-        ShowNotes(notes);
+        ShowNotes(_libraryNotes = notes);
     }
 
     static Row ToRow(LaminateSpec s, CompLaminate lam)
@@ -209,7 +210,7 @@ public partial class LaminatesView : UserControl, IProjectView
         if (Grid.SelectedItem is Row r && r.Spec != null && r.Spec.Notes.Count > 0)
             ShowNotes(r.Spec.Notes.Distinct().Select(n => r.Name + ": " + n).ToList());
         else if (Grid.SelectedItem == null && _library != null)
-            LoadLibrary(_library.Path);
+            ShowNotes(_libraryNotes);
     }
 
     /// <summary>

@@ -404,7 +404,7 @@ public partial class ShipDataView : UserControl, IProjectView
         if (string.IsNullOrWhiteSpace(text)) return 0;
         var s = text.Trim();
         var inv = System.Globalization.CultureInfo.InvariantCulture;
-        if (double.TryParse(s, System.Globalization.NumberStyles.Any, inv, out var plain)
+        if (double.TryParse(s, System.Globalization.NumberStyles.Float, inv, out var plain)
             || double.TryParse(s.Replace(',', '.'), System.Globalization.NumberStyles.Any, inv, out plain))
             return plain;
 
@@ -502,7 +502,7 @@ public partial class ShipDataView : UserControl, IProjectView
     /// blank or unreadable gives 0.
     /// </summary>
     static double D2(TextBox t) =>
-        double.TryParse(t.Text, System.Globalization.NumberStyles.Any,
+        double.TryParse(t.Text, System.Globalization.NumberStyles.Float,
             System.Globalization.CultureInfo.InvariantCulture, out var v)
         || double.TryParse(t.Text, out v) ? v : 0;
 
@@ -511,7 +511,7 @@ public partial class ShipDataView : UserControl, IProjectView
     /// </summary>
     static double? DN(TextBox t)
     {
-        if (!double.TryParse(t.Text, System.Globalization.NumberStyles.Any,
+        if (!double.TryParse(t.Text, System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out var v)
             && !double.TryParse(t.Text, out v))
             return null;

@@ -339,6 +339,16 @@ namespace EvvoVo.Wpf
             if (_suspend) return;
             var sel = ProjectCombo.SelectedItem as ProjectSummary;
             if (sel == null || _db == null) return;
+            // A project picked in the combo (not reselected by code) replaces the open one: ask first.
+            if (e != null && HasUnsavedChanges() && MessageBox.Show(
+                "This project has edits that are not saved to the database.\nOpening another project discards them.\n\nOpen it anyway?",
+                "Open project", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
+            {
+                _suspend = true;
+                ProjectCombo.SelectedItem = ProjectCombo.Items.OfType<ProjectSummary>().FirstOrDefault(o => o.Id == _currentId);
+                _suspend = false;
+                return;
+            }
             var p = _db.Load(sel.Id);
             if (p == null) return;
             _currentId = sel.Id;
@@ -357,6 +367,10 @@ namespace EvvoVo.Wpf
         void New_Click(object s, RoutedEventArgs e)
         {
             if (_db == null) { MessageBox.Show("Open or create a database first (File menu)."); return; }
+            if (HasUnsavedChanges() && MessageBox.Show(
+                "This project has edits that are not saved to the database.\nCreating a new project discards them.\n\nCreate it anyway?",
+                "New project", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
+                return;
             var p = new Project { Vessel = { Name = "New project" } };
             p.Materials = Materials.DefaultLibrary();
             p.DefaultMaterial = "5083-H116";

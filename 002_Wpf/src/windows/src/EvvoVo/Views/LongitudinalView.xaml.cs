@@ -301,7 +301,10 @@ public partial class LongitudinalView : UserControl, IProjectView
                 };
                 return;
             }
-            IsoNotes.ItemsSource = loads?.CaseNotes;
+            IsoNotes.ItemsSource = loads?.CaseNotes ?? new List<string>
+            {
+                "⚠ The global loads could not be computed, so the load cases and crossbeams below carry no results. Details are in " + App.LogPath + ".",
+            };
             FillCrossbeamResults(loads);
             SyncCrossStructureBox();
             IsoGlobalLead.Text = "Simplified method (12.3.2), one section per load case. Table 11 decides which cases a given craft has to be assessed for, so a case may legitimately be EXEMPT — the test that exempted it is shown. A case marked NOT EVALUATED is one the craft does need and an input is missing: it is not a pass. Where the cross structure carries the section properties, the load is turned into a stress and checked against Table 12; buckling is not part of that check.";
@@ -335,8 +338,9 @@ public partial class LongitudinalView : UserControl, IProjectView
         {
             return IsoEngine.RunProject(p).GlobalLoads;
         }
-        catch
+        catch (Exception ex)
         {
+            App.Log("IsoEngine.RunProject", ex);
             return null;
         }
     }
@@ -344,5 +348,5 @@ public partial class LongitudinalView : UserControl, IProjectView
     private static string S(double x) => x.ToString("0.###", CultureInfo.InvariantCulture);
 
     private static double D(TextBox t) =>
-        double.TryParse(t.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out double v) || double.TryParse(t.Text, out v) ? v : 0;
+        double.TryParse(t.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out double v) || double.TryParse(t.Text, out v) ? v : 0;
 }
