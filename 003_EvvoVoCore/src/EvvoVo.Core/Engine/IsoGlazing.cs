@@ -20,7 +20,7 @@ namespace EvvoVo.Core.Engine
                 yield return m.Acronym;
         }
 
-        private static Mat FindMat(string acronym)
+        private static PanelMaterial FindMaterial(string acronym)
         {
             foreach (var m in Materials)
                 if (string.Equals(m.Acronym, acronym, StringComparison.OrdinalIgnoreCase)) return m;
@@ -109,7 +109,7 @@ namespace EvvoVo.Core.Engine
             bool sail = (p.ShipType ?? "").IndexOf("sail", StringComparison.OrdinalIgnoreCase) >= 0;
             string cat = string.IsNullOrWhiteSpace(p.IsoDesignCategory) ? "B" : p.IsoDesignCategory;
 
-            var mat = FindMat(g.Material);
+            var mat = FindMaterial(g.Material);
 
             bool circ = (g.Shape ?? "").StartsWith("circ", StringComparison.OrdinalIgnoreCase);
             bool semi = (g.Edge ?? "").StartsWith("semi", StringComparison.OrdinalIgnoreCase);
@@ -225,7 +225,7 @@ namespace EvvoVo.Core.Engine
         }
 
         /// <summary>Table 5 minimum thickness by area and design category.</summary>
-        private static double MinThickness(Mat m, string area, string cat, double lh)
+        private static double MinThickness(PanelMaterial m, string area, string cat, double lh)
         {
             string ar = (area ?? "").ToLowerInvariant();
             if (ar.Contains("1") || (ar.Contains("_i") && !ar.Contains("ii") && !ar.Contains("iv")))
@@ -242,25 +242,25 @@ namespace EvvoVo.Core.Engine
             string.Format("§7.2: a nominal thickness of {0:0.00} mm or more ", Math.Max(0.0, tReq - 0.5))
             + "is acceptable (a commercial plate may be up to 0,5 mm below the calculated value).";
 
-        private static readonly Mat[] Materials =
+        private static readonly PanelMaterial[] Materials =
         {
-            new Mat { Name = "Polymethylmethacrylate", Acronym = "PMMA", SigmaU = 110, E = 3000, Gamma = 3.5,
+            new PanelMaterial { Name = "Polymethylmethacrylate", Acronym = "PMMA", SigmaU = 110, E = 3000, Gamma = 3.5,
                       TmI0 = 6, TmIslope = 0.1, TmII = 6, TmIIIab = 5, TmIIIcd = 4 },
-            new Mat { Name = "Polycarbonate", Acronym = "PC", SigmaU = 90, E = 2400, Gamma = 3.5,
+            new PanelMaterial { Name = "Polycarbonate", Acronym = "PC", SigmaU = 90, E = 2400, Gamma = 3.5,
                       TmI0 = 6, TmIslope = 0.1, TmII = 6, TmIIIab = 5, TmIIIcd = 4 },
-            new Mat { Name = "Tempered glass", Acronym = "TG", SigmaU = 200, E = 72600, Gamma = 4,
+            new PanelMaterial { Name = "Tempered glass", Acronym = "TG", SigmaU = 200, E = 72600, Gamma = 4,
                       TmI0 = 5, TmIslope = 0.1, TmII = 4, TmIIIab = 4, TmIIIcd = 3, Brittle = true },
-            new Mat { Name = "Laminated glass", Acronym = "LG", SigmaU = 200, E = 72600, Gamma = 4,
+            new PanelMaterial { Name = "Laminated glass", Acronym = "LG", SigmaU = 200, E = 72600, Gamma = 4,
                       TmI0 = 5, TmIslope = 0.1, TmII = 4, TmIIIab = 4, TmIIIcd = 3, Brittle = true },
-            new Mat { Name = "All mahogany plywood", Acronym = "AMPW", SigmaU = 50, E = 7000, Gamma = 2,
+            new PanelMaterial { Name = "All mahogany plywood", Acronym = "AMPW", SigmaU = 50, E = 7000, Gamma = 2,
                       TmI0 = 8, TmIslope = 0.1, TmII = 6, TmIIIab = 5, TmIIIcd = 4 },
-            new Mat { Name = "GRP mat 30 % glass", Acronym = "GRP M 30", SigmaU = 140, E = 7500, Gamma = 2,
+            new PanelMaterial { Name = "GRP mat 30 % glass", Acronym = "GRP M 30", SigmaU = 140, E = 7500, Gamma = 2,
                       TmI0 = 4, TmIslope = 0.1, TmII = 3, TmIIIab = 3, TmIIIcd = 2 },
-            new Mat { Name = "GRP mat/roving 35 %", Acronym = "GRP MR 35", SigmaU = 175, E = 10000, Gamma = 2,
+            new PanelMaterial { Name = "GRP mat/roving 35 %", Acronym = "GRP MR 35", SigmaU = 175, E = 10000, Gamma = 2,
                       TmI0 = 4, TmIslope = 0.1, TmII = 3, TmIIIab = 3, TmIIIcd = 2 },
-            new Mat { Name = "Aluminium 5083-H111", Acronym = "AL5083", SigmaU = 280, E = 70000, Gamma = 2,
+            new PanelMaterial { Name = "Aluminium 5083-H111", Acronym = "AL5083", SigmaU = 280, E = 70000, Gamma = 2,
                       TmI0 = 3, TmIslope = 0.05, TmII = 3, TmIIIab = 3, TmIIIcd = 2 },
-            new Mat { Name = "Mild steel", Acronym = "MS", SigmaU = 400, E = 200000, Gamma = 2,
+            new PanelMaterial { Name = "Mild steel", Acronym = "MS", SigmaU = 400, E = 200000, Gamma = 2,
                       TmI0 = 2.5, TmIslope = 0.025, TmII = 2.5, TmIIIab = 2.5, TmIIIcd = 2 },
         };
 
@@ -299,7 +299,7 @@ namespace EvvoVo.Core.Engine
             0.139, 0.14, 0.14, 0.14, 0.141, 0.141, 0.141, 0.141, 0.141, 0.141, 0.141, 0.142, 0.142
         };
 
-        private sealed class Mat
+        private sealed class PanelMaterial
         {
             public double SigmaU;
             public double E;
