@@ -94,8 +94,8 @@ namespace EvvoVo.Core.Engine
                     else { t0 = tk.Item1; k = tk.Item2; }
                     t0 = el.Ext("t0") ?? t0;
                     k = el.Ext("k") ?? k;
-                    double longer = Math.Min(s, span), shorter = Math.Max(s, span);
-                    er.Checks.Add(sc.CheckPlate(name, longer, shorter, design, locKey, t0, k,
+                    double shorter = Math.Min(s, span), longer = Math.Max(s, span);
+                    er.Checks.Add(sc.CheckPlate(name, shorter, longer, design, locKey, t0, k,
                         actualT: el.ActualT, pSlam: hasSlam ? slam : (double?)null, rCurv: el.Ext("r_curv") ?? 0.0));
                 }
                 else if (kind == "stiffener")
