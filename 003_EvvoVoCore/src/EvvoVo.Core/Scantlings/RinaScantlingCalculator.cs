@@ -47,9 +47,9 @@ namespace EvvoVo.Core.Scantlings
             double t1 = Math.Max(t1p1, t1p2);
             double t2 = t2Coeff * s * Math.Sqrt(Math.Max(T, 0) * K);
             double t = Math.Max(t1, t2);
-            string habit = IsSteel ? "Pt B Ch.2 Sec.5" : "Pt B Ch.3 Sec.5";
+            string clause = IsSteel ? "Pt B Ch.2 Sec.5" : "Pt B Ch.3 Sec.5";
             var r = new CheckResult { Name = "Plating thickness", Quantity = "thickness", Unit = "mm",
-                Required = t, Clause = $"RINA RES31 {habit}" };
+                Required = t, Clause = $"RINA RES31 {clause}" };
             r.Detail["t1_p1"] = Math.Round(t1p1, 2);
             r.Detail["t1_p2"] = Math.Round(t1p2, 2);
             r.Detail["t2_min"] = Math.Round(t2, 2);
