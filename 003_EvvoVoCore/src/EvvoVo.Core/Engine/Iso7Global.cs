@@ -267,8 +267,8 @@ namespace EvvoVo.Core.Engine
                 return (0.8 * sy, 0.45 * sy, string.Format("steel: σd = 0,8·σy, τd = 0,45·σy (σy = {0:0} N/mm²)", sy));
             }
             // σyw is recovered from IsoMetal.StiffSigmaD by dividing out its 0,7.
-            double fram = IsoMetal.StiffSigmaD(m) / 0.7;
-            return (0.7 * fram, 0.7 * fram, string.Format("aluminium (welded): σd = τd = 0,7·σyw (σyw = {0:0} N/mm²)", fram));
+            double syw = IsoMetal.StiffSigmaD(m) / 0.7;
+            return (0.7 * syw, 0.7 * syw, string.Format("aluminium (welded): σd = τd = 0,7·σyw (σyw = {0:0} N/mm²)", syw));
         }
 
         static void CrossbeamChecks(Project p, GlobalLoadResult r, double mRigKnm, double mBTotalKnm,
