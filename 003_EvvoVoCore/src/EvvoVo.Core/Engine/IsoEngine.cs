@@ -414,14 +414,14 @@ namespace EvvoVo.Core.Engine {
 
             if (area.Contains("tank"))
             {
-                double hb = ((double?)el.Ext("hb")) ?? ((double?)el.Ext("hB")) ?? (2.0 / 3.0 * (el.Span ?? el.S ?? 1.0));
+                double hb = el.Ext("hb") ?? el.Ext("hB") ?? (2.0 / 3.0 * (el.Span ?? el.S ?? 1.0));
                 det["hB [m]"] = Math.Round(hb, 3);
                 return (Math.Max(10.0 * hb, 0.1), "iso_tank", "ISO 12215-5 8.3.2");
             }
 
             if (area.Contains("bulkhead") || area.Contains("wt") || area.Contains("watertight"))
             {
-                double hb = ((double?)el.Ext("hb")) ?? ((double?)el.Ext("hB")) ?? (2.0 / 3.0 * (el.Span ?? el.S ?? 1.0));
+                double hb = el.Ext("hb") ?? el.Ext("hB") ?? (2.0 / 3.0 * (el.Span ?? el.S ?? 1.0));
                 det["hB [m]"] = Math.Round(hb, 3);
                 return (Math.Max(7.0 * hb, 0.1), "iso_wt", "ISO 12215-5 8.3.1");
             }
@@ -1048,14 +1048,14 @@ namespace EvvoVo.Core.Engine {
 
             if (area.Contains("tank"))
             {
-                double hb = ((double?)el.Ext("hb")) ?? ((double?)el.Ext("hB")) ?? (2.0 / 3.0 * (el.Span ?? el.S ?? 1.0));
+                double hb = el.Ext("hb") ?? el.Ext("hB") ?? (2.0 / 3.0 * (el.Span ?? el.S ?? 1.0));
                 det["hB [m]"] = Math.Round(hb, 3);
                 return (Math.Max(10.0 * hb, 0.1), "iso_tank", "ISO 12215-5 8.3.2");
             }
 
             if (area.Contains("bulkhead") || area.Contains("wt") || area.Contains("watertight"))
             {
-                double hb = ((double?)el.Ext("hb")) ?? ((double?)el.Ext("hB")) ?? (2.0 / 3.0 * (el.Span ?? el.S ?? 1.0));
+                double hb = el.Ext("hb") ?? el.Ext("hB") ?? (2.0 / 3.0 * (el.Span ?? el.S ?? 1.0));
                 det["hB [m]"] = Math.Round(hb, 3);
                 return (Math.Max(7.0 * hb, 0.1), "iso_wt", "ISO 12215-5 8.3.1");
             }

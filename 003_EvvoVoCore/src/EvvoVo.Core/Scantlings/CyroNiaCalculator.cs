@@ -153,7 +153,7 @@ namespace EvvoVo.Core.Scantlings
                 Actual = actualT,
                 Clause = clause + " " + best.Key,
                 AllowableStress = sigma,
-                Pressure = isSlamming ? (double?)pSlam : p,
+                Pressure = isSlamming ? pSlam : p,
                 Detail = cands.ToDictionary(kv => kv.Key, kv => (object)Math.Round(kv.Value, 2)),
                 Formula = "t = C·s·√(p)/√(σ) / min-thickness / slamming (governing)",
                 Expr = string.Format("t = {0:0.00} mm  ({1})", best.Value, best.Key),
