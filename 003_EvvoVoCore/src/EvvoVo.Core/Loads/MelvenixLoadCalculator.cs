@@ -272,8 +272,7 @@ namespace EvvoVo.Core.Loads
             double Kl = 1.0;
             if (kind != "plate")
             {
-                double m = span;
-                KaPs = Math.Max(0.35, Math.Min(1.0, 1.1 - 20.0 * (m / v.L)));
+                KaPs = Math.Max(0.35, Math.Min(1.0, 1.1 - 20.0 * (span / v.L)));
             }
             double beta = Math.Max(10.0, Math.Min(30.0, v.DeadriseCgDeg));
             double bx = betaXDeg.HasValue ? Math.Max(10.0, Math.Min(30.0, betaXDeg.Value)) : beta;

@@ -219,10 +219,8 @@ namespace EvvoVo.Core.Loads
         /// </summary>
         public double TankHead(double hToTankTop, double hToOverflow)
         {
-            double b = Vessel.L;
-            double bb = 1.0 + 0.05 * (Math.Max(50.0, Math.Min(80.0, b)) - 50.0);
-            double htc = Math.Max(hToTankTop + bb, (2.0 / 3.0) * hToOverflow);
-            return htc;
+            double bb = 1.0 + 0.05 * (Math.Max(50.0, Math.Min(80.0, Vessel.L)) - 50.0);
+            return Math.Max(hToTankTop + bb, (2.0 / 3.0) * hToOverflow);
         }
 
         static double Clamp01(double x) => Math.Max(0.0, Math.Min(1.0, x));

@@ -144,7 +144,7 @@ namespace EvvoVo.Core.Scantlings
 
             string clause = IsSteel ? "Ch.2 Sec.5" : "Ch.3 Sec.6";
             var best = Best(cands);
-            var res = new CheckResult
+            return new CheckResult
             {
                 Name = name,
                 Quantity = "thickness",
@@ -158,7 +158,6 @@ namespace EvvoVo.Core.Scantlings
                 Formula = "t = C·s·√(p)/√(σ) / min-thickness / slamming (governing)",
                 Expr = string.Format("t = {0:0.00} mm  ({1})", best.Value, best.Key),
             };
-            return res;
         }
 
         // ------------------------------------------------------------------
