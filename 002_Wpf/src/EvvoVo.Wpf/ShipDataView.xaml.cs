@@ -222,23 +222,23 @@ public partial class ShipDataView : UserControl, IProjectView
     void ApplyRulesetVisibility()
     {
         var rule = SelectedRule;
-        bool fnArray = rule.StartsWith("RINA");
-        bool isoLate = rule.StartsWith("ISO");
-        bool isoTen = !fnArray && !isoLate;
+        bool rina = rule.StartsWith("RINA");
+        bool iso = rule.StartsWith("ISO");
+        bool melvenix = !rina && !iso;
         var vis = Visibility.Visible; var hid = Visibility.Collapsed;
 
         // visibility only — values are never touched here
-        ServiceRow.Visibility = isoTen ? vis : hid;
-        ShipTypeRow.Visibility = (isoTen || isoLate) ? vis : hid;
-        HsRow.Visibility = isoTen ? vis : hid;
-        DesignerRow.Visibility = isoLate ? hid : vis;
-        UseDesigner.Visibility = isoLate ? hid : vis;
-        AcgLabel.Text = isoLate ? "Vertical accel. nCG:" : "Vertical rule accel. aCG:";
-        CsRow.Visibility = fnArray ? vis : hid;
-        IsoCatRow.Visibility = isoLate ? vis : hid;
-        Bwl0Row.Visibility = isoTen ? vis : hid;
-        Bwl2Row.Visibility = isoTen ? vis : hid;
-        Bwl3Row.Visibility = isoTen ? vis : hid;
+        ServiceRow.Visibility = melvenix ? vis : hid;
+        ShipTypeRow.Visibility = (melvenix || iso) ? vis : hid;
+        HsRow.Visibility = melvenix ? vis : hid;
+        DesignerRow.Visibility = iso ? hid : vis;
+        UseDesigner.Visibility = iso ? hid : vis;
+        AcgLabel.Text = iso ? "Vertical accel. nCG:" : "Vertical rule accel. aCG:";
+        CsRow.Visibility = rina ? vis : hid;
+        IsoCatRow.Visibility = iso ? vis : hid;
+        Bwl0Row.Visibility = melvenix ? vis : hid;
+        Bwl2Row.Visibility = melvenix ? vis : hid;
+        Bwl3Row.Visibility = melvenix ? vis : hid;
 
         var hull = Combo(HullType, "") ?? "";
         BAcrossRow.Visibility = MultiHulls.Contains(hull) ? vis : hid;
