@@ -144,8 +144,8 @@ namespace EvvoVo.Wpf
         // ---------------------------------------------------------------- mode
         private void ApplyVisibility()
         {
-            var mono = Visibility.Visible;
-            var multi = Visibility.Collapsed;
+            var vis = Visibility.Visible;
+            var hid = Visibility.Collapsed;
             string hull = _project?.Vessel?.HullType ?? "";
             bool multiHull = MultiHulls.Contains(hull);
             bool iso = (_project?.Ruleset ?? "").IndexOf("ISO", StringComparison.OrdinalIgnoreCase) >= 0;
@@ -157,10 +157,10 @@ namespace EvvoVo.Wpf
                 : !sail ? "Type of service is not sailing, so EN ISO 12215-10 does not apply. Anything entered here is kept, so switching to sailing and back does not lose the rig."
                 : "";
 
-            RigGz30Row.Visibility = multiHull ? multi : mono;
-            RigVcgRow.Visibility = multiHull ? mono : multi;
-            RigMultiHint.Visibility = multiHull ? mono : multi;
-            RigWwmRow.Visibility = RigWingMast.IsChecked == true ? mono : multi;
+            RigGz30Row.Visibility = multiHull ? hid : vis;
+            RigVcgRow.Visibility = multiHull ? vis : hid;
+            RigMultiHint.Visibility = multiHull ? vis : hid;
+            RigWwmRow.Visibility = RigWingMast.IsChecked == true ? vis : hid;
             ShowRigAngles();
             ShowMainPlanform();
         }
