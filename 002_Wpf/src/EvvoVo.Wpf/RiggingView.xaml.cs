@@ -228,12 +228,11 @@ namespace EvvoVo.Wpf
                 KRoach = roach > 0 ? roach : 1.0,
             });
             string basis = pf.HeadBasis == "entered" && pf.EHbM > 0 ? "Square top" : "Pinhead";
-            string areaEm = pf.AreaBasis;
             string line = $"{basis}:  A_M1 {pf.AreaM2:0.0} m²   k_ROACH {pf.KRoachEff:0.000}   " +
                           $"k_HM {pf.KHmIso:0.000}";
             if (pf.KHmGeom > 0)
                 line += $"  (exact trapezoid centroid {pf.KHmGeom:0.000}, {(pf.KHmIso / pf.KHmGeom - 1) * 100:+0.0;-0.0} %)";
-            line += $"  —  {areaEm}.";
+            line += $"  —  {pf.AreaBasis}.";
             foreach (string n in pf.Notes)
                 if (n.StartsWith("⚠")) line = n + "\n" + line;
             RigMainBasis.Text = line;
