@@ -34,7 +34,7 @@ public partial class LongitudinalView : UserControl, IProjectView
 
     private void BuildCrossbeamColumns()
     {
-        cm("Name", "Name", "Your label for the beam. It is also how the check results are matched back to this row, so two beams sharing a name will report the same result.", false, 150);
+        AddColumn("Name", "Name", "Your label for the beam. It is also how the check results are matched back to this row, so two beams sharing a name will report the same result.", false, 150);
         CbGrid.Columns.Insert(1, new DataGridComboBoxColumn
         {
             Header = new TextBlock
@@ -46,21 +46,21 @@ public partial class LongitudinalView : UserControl, IProjectView
             ItemsSource = System.Array.Empty<string>(),   // refilled in Bind — the materials list lives on the project
             Width = DataGridLength.Auto, MinWidth = 120,
         });
-        cm("L_Ci [m]", "LengthM", "L_Ci — the lengthwise DIMENSION of crossbeam i: how wide it is fore-and-aft. Not where it sits along the boat, and not its span between the hulls (that is B_BHi).\n\nNOT CURRENTLY READ BY ANY CHECK. Table 11 exempts GLC 5 when Σ L_Ci > 0,4·L_H for arrangements b) and c), but only arrangement a) is implemented, and that one tests the vessel's own L_WD instead. Recorded for the report; entering it changes no result yet.", false, 74);
-        cm("B_BHi [m]", "BbhiM", "B_BHi — beam between the hulls AT THIS CROSSBEAM, i.e. its clear span. Drives the GLC 5 stiffness distribution and the moment M_Li = F_Li · B_Bi, so a beam with this left at 0 takes no share of the GLC 5 force.", false, 74);
-        cm("SM horiz [cm³]", "SmCm3", "Section modulus about the HORIZONTAL axis — resists the GLC 6 transverse bending, and the GLC 2 rig bending, which is normally the governing case on a sailing multihull. This is the one to get right first.", false, 100);
-        cm("A_w [cm²]", "AwCm2", "Web / shear area — GLC 6 shear. Checked against a different design stress from bending, so the governing case is not always the biggest number.", false, 82);
-        cm("SM vert [cm³]", "SmVertCm3", "Section modulus about the VERTICAL axis — resists GLC 5, which is an IN-PLANE (fore-and-aft) load on the cross structure. A different axis from SM horiz, and mixing the two is the easiest mistake to make here.", false, 100);
-        cm("EI vert", "EiVert", "EI about the VERTICAL axis. Only sets this beam's SHARE of the GLC 5 force relative to the others, so any consistent unit across the beams will do — the relative values are what matter, not the absolute.", false, 82);
-        cm("x* [m]", "XStarM", "x* — where the beam sits along the boat, from any datum you choose as long as every beam (and the wet deck edges) uses the same one. Annex D takes each beam's lever from the centre of twist, and GLC 4 uses the beams as the supports the buoyancy force reacts against.", false, 74);
-        cm("EI horiz [kN·m²]", "EiHoriz", "EI about the HORIZONTAL axis. Annex D shares the GLC 1 twist between the beams by this stiffness; a beam left at 0 is dropped from that analysis.", false, 82);
-        cm("GJ [kN·m²]", "Gj", "Torsional rigidity G·J. Optional: Annex D neglects it where no beam has it, which is conservative.", false, 74);
-        cm("Stress", "ResStress", "Computed stress [N/mm²] for the governing case, filled by Calculate. Blank means no case loads this beam, or the section property that case needs is 0.", true, 78);
-        cm("Util", "ResUtil", "Computed stress over the Table 12 design stress. Over 100% means the section is too light for the load. The governing case is chosen by this ratio, not by the raw stress, since bending and shear have different allowables.", true, 62);
-        cm("Status", "ResStatus", "Pass or fail for the governing case, which is named in brackets — normally GLC 2 on a sailing multihull and GLC 6 on a motor one. If the case named is not the one you expect, the inputs that case reads are worth a look. Buckling is NOT included.", true, 150);
+        AddColumn("L_Ci [m]", "LengthM", "L_Ci — the lengthwise DIMENSION of crossbeam i: how wide it is fore-and-aft. Not where it sits along the boat, and not its span between the hulls (that is B_BHi).\n\nNOT CURRENTLY READ BY ANY CHECK. Table 11 exempts GLC 5 when Σ L_Ci > 0,4·L_H for arrangements b) and c), but only arrangement a) is implemented, and that one tests the vessel's own L_WD instead. Recorded for the report; entering it changes no result yet.", false, 74);
+        AddColumn("B_BHi [m]", "BbhiM", "B_BHi — beam between the hulls AT THIS CROSSBEAM, i.e. its clear span. Drives the GLC 5 stiffness distribution and the moment M_Li = F_Li · B_Bi, so a beam with this left at 0 takes no share of the GLC 5 force.", false, 74);
+        AddColumn("SM horiz [cm³]", "SmCm3", "Section modulus about the HORIZONTAL axis — resists the GLC 6 transverse bending, and the GLC 2 rig bending, which is normally the governing case on a sailing multihull. This is the one to get right first.", false, 100);
+        AddColumn("A_w [cm²]", "AwCm2", "Web / shear area — GLC 6 shear. Checked against a different design stress from bending, so the governing case is not always the biggest number.", false, 82);
+        AddColumn("SM vert [cm³]", "SmVertCm3", "Section modulus about the VERTICAL axis — resists GLC 5, which is an IN-PLANE (fore-and-aft) load on the cross structure. A different axis from SM horiz, and mixing the two is the easiest mistake to make here.", false, 100);
+        AddColumn("EI vert", "EiVert", "EI about the VERTICAL axis. Only sets this beam's SHARE of the GLC 5 force relative to the others, so any consistent unit across the beams will do — the relative values are what matter, not the absolute.", false, 82);
+        AddColumn("x* [m]", "XStarM", "x* — where the beam sits along the boat, from any datum you choose as long as every beam (and the wet deck edges) uses the same one. Annex D takes each beam's lever from the centre of twist, and GLC 4 uses the beams as the supports the buoyancy force reacts against.", false, 74);
+        AddColumn("EI horiz [kN·m²]", "EiHoriz", "EI about the HORIZONTAL axis. Annex D shares the GLC 1 twist between the beams by this stiffness; a beam left at 0 is dropped from that analysis.", false, 82);
+        AddColumn("GJ [kN·m²]", "Gj", "Torsional rigidity G·J. Optional: Annex D neglects it where no beam has it, which is conservative.", false, 74);
+        AddColumn("Stress", "ResStress", "Computed stress [N/mm²] for the governing case, filled by Calculate. Blank means no case loads this beam, or the section property that case needs is 0.", true, 78);
+        AddColumn("Util", "ResUtil", "Computed stress over the Table 12 design stress. Over 100% means the section is too light for the load. The governing case is chosen by this ratio, not by the raw stress, since bending and shear have different allowables.", true, 62);
+        AddColumn("Status", "ResStatus", "Pass or fail for the governing case, which is named in brackets — normally GLC 2 on a sailing multihull and GLC 6 on a motor one. If the case named is not the one you expect, the inputs that case reads are worth a look. Buckling is NOT included.", true, 150);
     }
 
-    private void cm(string head, string path, string tip, bool ro = false, double min = 74)
+    private void AddColumn(string head, string path, string tip, bool ro = false, double min = 74)
     {
         bool numeric = path != "Name" && path != "ResStatus";
         var col = new DataGridTextColumn
