@@ -111,7 +111,7 @@ public partial class LaminatesView : UserControl, IProjectView
             r.EL = s.OuterSkin != null ? IsoAnnexC.ELabel(s.OuterSkin.EL) : "";
             r.SigmaUtOuter = s.OuterSkin?.SigmaUt;
             r.SigmaUcInner = s.InnerSkin?.SigmaUc;
-            r.E = s.Eio > 0 ? s.Eio : (double?)null;
+            r.E = s.Eio > 0 ? s.Eio : null;
             if (s.Core != null)
             {
                 r.Core = $"{IsoAnnexD.Label(s.Core.Family)} {s.Core.Density:0.#} kg/m³";

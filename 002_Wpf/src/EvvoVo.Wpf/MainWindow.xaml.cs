@@ -82,7 +82,7 @@ namespace EvvoVo.Wpf
             // Commit the outgoing view before it is rebound.
             if (_project != null && _current != null) _current.Commit(_project);
             _current = v;
-            Host.Content = v as System.Windows.Controls.UserControl;
+            Host.Content = v;
             if (v is RiggingView rv) rv.SetMode(tag);
             if (_project != null)
             {
