@@ -479,8 +479,7 @@ public partial class ShipDataView : UserControl, IProjectView
 
     static double DX(TextBox t)
     {
-        bool was;
-        return Expr(t.Text, out was);
+        return Expr(t.Text, out _);
     }
 
     /// <summary>
