@@ -190,8 +190,8 @@ namespace CyroNia.Tests
                 try { Host.Press(panel, "Define / Edit…"); }
                 finally { OnElementDialog = null; }
 
-                Assert.StartsWith(home, PredictionLog.Path_);
-                JsonNode rec = JsonNode.Parse(File.ReadAllLines(PredictionLog.Path_).Single());
+                Assert.StartsWith(home, PredictionLog.FilePath);
+                JsonNode rec = JsonNode.Parse(File.ReadAllLines(PredictionLog.FilePath).Single());
                 Assert.Equal("element", (string)rec["decision"]);
                 Assert.Equal("plate", (string)rec["suggested"]["kind"]);
                 Assert.Equal("bottom", (string)rec["suggested"]["area"]);

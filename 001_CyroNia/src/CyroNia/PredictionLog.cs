@@ -15,7 +15,7 @@ public static class PredictionLog
     private const long MaxBytes = 20L * 1024 * 1024;   // 20 MB cap
     private static string Dir => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Valvivel", "Scantling");
-    public static string Path_ => Path.Combine(Dir, "predictions.jsonl");
+    public static string FilePath => Path.Combine(Dir, "predictions.jsonl");
 
     /// <summary>decision: "accept" = a name_pattern value that was shown and used as-is;
     /// "edit" = a different value the user picked (suggested vs chosen = one correction);
@@ -128,7 +128,7 @@ public static class PredictionLog
     private static void Append(string line)
     {
         Directory.CreateDirectory(Dir);
-        var p = Path_;
+        var p = FilePath;
         // Retention: at the cap, the next write starts a fresh file - the previous one is
         // kept once as .1, so at most two files exist.
         try

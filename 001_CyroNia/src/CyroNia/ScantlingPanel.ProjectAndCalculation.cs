@@ -467,8 +467,8 @@ namespace CyroNia
         {
             string since = Pref(ScoreSinceKey, "");
             int kept = 0, shown = 0;
-            if (File.Exists(PredictionLog.Path_))
-                foreach (string line in File.ReadLines(PredictionLog.Path_))
+            if (File.Exists(PredictionLog.FilePath))
+                foreach (string line in File.ReadLines(PredictionLog.FilePath))
                 {
                     JsonNode o;
                     try { o = JsonNode.Parse(line); } catch { continue; }

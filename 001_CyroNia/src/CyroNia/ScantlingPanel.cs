@@ -144,7 +144,7 @@ namespace CyroNia
                     {
                         try
                         {
-                            string lp = PredictionLog.Path_;
+                            string lp = PredictionLog.FilePath;
                             if (!File.Exists(lp))
                             {
 
