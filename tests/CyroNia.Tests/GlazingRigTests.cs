@@ -183,10 +183,10 @@ namespace CyroNia.Tests
                 """);
             ScantlingPanel p = OpenPanel(path);
             RhinoDoc doc = RhinoDoc.ActiveDoc;
-            List<GlazingTableDialog.Line11> lines = null;
+            List<GlazingTableDialog.ScheduleRow> lines = null;
             OnTable = d =>
             {
-                lines = d.Children.OfType<GridView>().First().DataStore.Cast<GlazingTableDialog.Line11>().ToList();
+                lines = d.Children.OfType<GridView>().First().DataStore.Cast<GlazingTableDialog.ScheduleRow>().ToList();
                 Host.Press(d, "Copy (TSV)");
                 RhinoApp.SendKeystrokes("0,0,0", true);
                 Host.Press(d, "Insert into document…");
@@ -198,13 +198,13 @@ namespace CyroNia.Tests
             // PMMA 400 x 700 in Area I (70 kPa), simply supported: a/b 1.75 → k_r 0.557, k_f 0.099,
             // Ψ = 1.102 − 0.0004·400 = 0.942, σa = 110/3.5 MPa, E = 3000 MPa:
             // t_r = 400·√(0.557·0.942·70 000/31.43e6) = 13.674; t_f = 0.45·(13.674 + 400·∛(0.099·0.942·70 000/6e7)) = 14.746
-            GlazingTableDialog.Line11 saloon = lines[0];
+            GlazingTableDialog.ScheduleRow saloon = lines[0];
             Assert.Equal(("1", "Saloon side", "440x740", "400x700", "I", "70"),
                 (saloon.No, saloon.Name, saloon.Dims, saloon.Opening, saloon.Area, saloon.Pressure));
             Assert.Equal("14.75", saloon.TMono);
             Assert.Equal("-", saloon.TLam);
             // the laminated hatch: Area II a is 28 kPa; two plies need 1.2 × t_eq in glass
-            GlazingTableDialog.Line11 hatch = lines[1];
+            GlazingTableDialog.ScheduleRow hatch = lines[1];
             Assert.Equal("28", hatch.Pressure);
             Project m = ProjectJson.FromJson(File.ReadAllText(path));
             CheckResult hr = IsoGlazing.Check(m, m.Glazings[1])[0];

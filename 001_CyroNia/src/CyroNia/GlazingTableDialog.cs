@@ -15,7 +15,7 @@ namespace CyroNia;
 
 public class GlazingTableDialog : Dialog<bool>
 {
-    public class Line11
+    public class ScheduleRow
     {
         public string No { get; set; } = "";
         public string Name { get; set; } = "";
@@ -36,7 +36,7 @@ public class GlazingTableDialog : Dialog<bool>
         };
     }
 
-    private readonly List<Line11> _rows = new();
+    private readonly List<ScheduleRow> _rows = new();
 
     // alongside the required thickness goes what the panel actually has, so the two
     // can be compared at a glance
@@ -103,9 +103,9 @@ public class GlazingTableDialog : Dialog<bool>
     /// key is missing for any reason the laminated number is just the engine's single
     /// required value.
     /// </remarks>
-    internal static List<Line11> BuildRows(JsonNode proj)
+    internal static List<ScheduleRow> BuildRows(JsonNode proj)
     {
-        var rows = new List<Line11>();
+        var rows = new List<ScheduleRow>();
         Project m;
         try { m = ProjectJson.FromJson(proj.ToJsonString()); }
         catch { return rows; }
@@ -134,7 +134,7 @@ public class GlazingTableDialog : Dialog<bool>
                 }
             }
 
-            rows.Add(new Line11
+            rows.Add(new ScheduleRow
             {
                 No     = no.ToString(CultureInfo.InvariantCulture),
                 Name   = string.IsNullOrWhiteSpace(g.Name) ? "-" : g.Name,
@@ -224,7 +224,7 @@ public class GlazingTableDialog : Dialog<bool>
     /// things alongside it. When <paramref name="ids"/> is supplied every object
     /// created is recorded in it, so the table can be handled as one piece.
     /// </summary>
-    internal static double[] DrawTable(RhinoDoc doc, Point3d origin, List<Line11> rows, double h, int layer,
+    internal static double[] DrawTable(RhinoDoc doc, Point3d origin, List<ScheduleRow> rows, double h, int layer,
         List<Guid> ids = null)
     {
         if (doc == null || rows == null || rows.Count == 0) return new double[2];
