@@ -103,9 +103,9 @@ public static class PredictionLog
                 if (b.Faces.Count == 1)
                 {
                     var face = b.Faces[0];
-                    f["planar"] = ((Rhino.Geometry.Surface)face).IsPlanar(1e-6);
-                    var n = ((Rhino.Geometry.Surface)face).NormalAt(((Rhino.Geometry.Surface)face).Domain(0).Mid,
-                                                  ((Rhino.Geometry.Surface)face).Domain(1).Mid);
+                    f["planar"] = face.IsPlanar(1e-6);
+                    var n = face.NormalAt(face.Domain(0).Mid,
+                                          face.Domain(1).Mid);
                     if (face.OrientationIsReversed) n.Reverse();
                     n.Unitize();
                     f["nx"] = R(n.X, 4); f["ny"] = R(n.Y, 4); f["nz"] = R(n.Z, 4);
