@@ -682,9 +682,9 @@ public class ElementDialog : Dialog<bool>
 
         foreach (var c in new CalcBox[] { _xL, _z0, _beta, _s, _l, _b, _m,
                                            _hw, _tw, _bf, _tf, _tp, _act, _curv })
-        { var local = c; Track(local, a => local.ValueChanged += (s, e) => a()); }
+            Track(c, a => c.ValueChanged += (s, e) => a());
         foreach (var d in new DropDown[] { _kind, _area, _mat, _prof })
-        { var local = d; Track(local, a => local.SelectedIndexChanged += (s, e) => a()); }
+            Track(d, a => d.SelectedIndexChanged += (s, e) => a());
         Track(_useFrame, a => _useFrame.CheckedChanged += (s, e) => a());
         Track(_useFrameS, a => _useFrameS.CheckedChanged += (s, e) => a());
     }

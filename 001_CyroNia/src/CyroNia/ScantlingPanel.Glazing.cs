@@ -55,9 +55,6 @@ public partial class ScantlingPanel : Panel
         {
             predicted = SuggestGlazingArea(ro, out why);
         }
-        // Capture the rhino object in local (outer-lambda) terms so the inner Saved
-        // handler can resolve it.
-        RhinoObject roFinal = ro;
         var dlg = new GlazingDialog(new List<JsonObject> { g }, ro == null ? null : new List<RhinoObject> { ro }, _proj, predicted, why);
         dlg.Saved += () =>
         {
@@ -65,8 +62,8 @@ public partial class ScantlingPanel : Panel
             {
                 if (isNew) _glz.Add(g);
                 // Log a NEW window's predicted area against what was saved.
-                if (isNew && predicted != null && roFinal != null)
-                    PredictionLog.Record("glazing", roFinal, _proj,
+                if (isNew && predicted != null && ro != null)
+                    PredictionLog.Record("glazing", ro, _proj,
                         new JsonObject { ["area"] = predicted },
                         new JsonObject { ["area"] = Str(g["area"]), ["material"] = Str(g["material"]) },
                         why, _db?.Path == null ? null : Path.GetFileName(_db.Path));
@@ -75,10 +72,10 @@ public partial class ScantlingPanel : Panel
                 SetPref(GlzShapeKey, Str(g["shape"]));
                 SetPref(GlzEdgeKey, Str(g["edge"]));
                 SetPref(GlzConstrKey, Str(g["construction"]));
-                if (roFinal != null)
+                if (ro != null)
                 {
-                    roFinal.Attributes.SetUserString(UserKey, Str(g["name"]));
-                    roFinal.CommitChanges();
+                    ro.Attributes.SetUserString(UserKey, Str(g["name"]));
+                    ro.CommitChanges();
                 }
                 RebuildGlzRows();
                 RebuildRigSummary();

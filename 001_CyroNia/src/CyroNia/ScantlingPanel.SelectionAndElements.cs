@@ -216,15 +216,14 @@ namespace CyroNia
             bool measureDown = true;
             if (ro != null && HasNscant(ro)) { LoadNscant(ro, el); measureDown = false; }
 
-            var roFinal = ro;
             var dlg = new ElementDialog(el, _proj, _L, ro, measureDown);
             dlg.ProfilesChanged += () => { try { SaveProject(); } catch (Exception ex) { FLog("SaveProject (profiles) EX: " + ex); } };
             dlg.Saved += () =>
             {
-                try { CommitElement(el, isNew, roFinal); }
+                try { CommitElement(el, isNew, ro); }
                 catch (Exception ex) { FLog("CommitElement EX: " + ex); RhinoApp.WriteLine("EvvoVo: saving the element failed — " + ex.Message); }
-                if (isNew && _havePred && roFinal != null)
-                    PredictionLog.Record("element", roFinal, _proj,
+                if (isNew && _havePred && ro != null)
+                    PredictionLog.Record("element", ro, _proj,
                         new JsonObject { ["kind"] = _predKind, ["area"] = _predArea },
                         new JsonObject { ["kind"] = Str(el["kind"]), ["area"] = Str(el["area"]) },
                         null, _db?.Path == null ? null : Path.GetFileName(_db.Path));
