@@ -451,9 +451,9 @@ public class ElementDialog : Dialog<bool>
         Array.Sort(dims);
 
         double ts = ScantlingPanel.PlateThicknessM(obj, s, dims[0] * s);
-        double tru; double hu;
-        double bfM = ScantlingPanel.FaceProportionsM(obj, s, out double fwf, out tru, out hu)
-            ? tru : dims[1] * s;              // middle extent = fallback
+        double shortM; double normalZ;
+        double bfM = ScantlingPanel.FaceProportionsM(obj, s, out double longM, out shortM, out normalZ)
+            ? shortM : dims[1] * s;              // middle extent = fallback
         _suspend = true;
         if (ts > 1e-6) _tf.Value = Math.Round(ts * 1000, 1);
         _bf.Value = Math.Round(bfM * 1000, 1);
