@@ -111,16 +111,16 @@ namespace CyroNia
 
             double yTop = Math.Max(worldBox.Max.Y, 0.0);
             double yBot = Math.Max(-worldBox.Min.Y, 0.0);   // distance to lowest edge
-            double efficiency = (yTop > 1.0e-9 ? I_na / yTop : 0.0);
-            double efficiencyBot = (yBot > 1.0e-9 ? I_na / yBot : 0.0);
-            double governing = Math.Min(efficiency > 0 ? efficiency : double.MaxValue,
-                                        efficencyNonZero(efficiencyBot));
+            double modulusTop = (yTop > 1.0e-9 ? I_na / yTop : 0.0);
+            double modulusBot = (yBot > 1.0e-9 ? I_na / yBot : 0.0);
+            double governing = Math.Min(modulusTop > 0 ? modulusTop : double.MaxValue,
+                                        NonZeroOrMax(modulusBot));
 
             double scale = RhinoMath.UnitScale(doc.ModelUnitSystem, UnitSystem.Centimeters);
             double A_cm2   = area * scale * scale;                    // cm²
             double I_cm4   = I_na * scale * scale * scale * scale;     // cm⁴
-            double W_top   = efficiency * scale * scale * scale;       // cm³
-            double W_bot   = efficiencyBot * scale * scale * scale;
+            double W_top   = modulusTop * scale * scale * scale;       // cm³
+            double W_bot   = modulusBot * scale * scale * scale;
             double W_gov   = governing * scale * scale * scale;
 
             // Draw the neutral axis for confirmation, coloured so it's obvious.
@@ -144,7 +144,7 @@ namespace CyroNia
             return Result.Success;
         }
 
-        // A zero-width lower edge yields zero efficiency; keep it out of the min().
-        private static double efficencyNonZero(double v) => v > 0 ? v : double.MaxValue;
+        // A zero-width lower edge yields a zero modulus; keep it out of the min().
+        private static double NonZeroOrMax(double v) => v > 0 ? v : double.MaxValue;
     }
 }
