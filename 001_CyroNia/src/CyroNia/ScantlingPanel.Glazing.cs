@@ -251,9 +251,9 @@ public partial class ScantlingPanel : Panel
         foreach (JsonNode n in _els)
         {
             if (n is not JsonObject o || Str(o["kind"]) != "plate") continue;
-            double req = Num2(o["req_t"]);
+            double req = NumOrZero(o["req_t"]);
             if (req <= 0) continue;                       // nothing calculated yet
-            double cur = Num2(o["actual_t"]);
+            double cur = NumOrZero(o["actual_t"]);
             if (cur > 0 && !overwrite) continue;          // leave hand-entered values alone
 
             double t = ScantlingSettings.NextUp(req, list);
@@ -281,7 +281,7 @@ public partial class ScantlingPanel : Panel
         RhinoApp.WriteLine($"Standard thickness written to {n} plate(s).");
     }
 
-    static double Num2(JsonNode n)
+    static double NumOrZero(JsonNode n)
     {
         try { return n == null ? 0 : n.GetValue<double>(); } catch { return 0; }
     }
