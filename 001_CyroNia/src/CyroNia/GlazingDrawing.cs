@@ -550,7 +550,7 @@ internal static class GlazingDrawing
     {
         if (doc is null || string.IsNullOrEmpty(name)) return null;
         foreach (RhinoObject o in doc.Objects)
-            if (o.Attributes.GetUserString("scantling_element") == name) return o;
+            if (o.Attributes.GetUserString(ScantlingPanel.UserKey) == name) return o;
         return null;
     }
 
