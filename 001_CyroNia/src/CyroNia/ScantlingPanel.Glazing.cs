@@ -450,28 +450,28 @@ public partial class ScantlingPanel : Panel
 
         // h_S = L/12 for a sailing monohull, L/17 otherwise; raised forward of midships.
         double hS = sail && !multihull ? L / 12.0 : L / 17.0;
-        double hiScale = 0.5 * (bb.Min.Z + bb.Max.Z) * scale - BaselineZ;   // metres above the waterline datum
+        double z = 0.5 * (bb.Min.Z + bb.Max.Z) * scale - BaselineZ;   // metres above the waterline datum
         double xNorm = L > 0 ? (0.5 * (bb.Min.X + bb.Max.X) * scale - OriginX) / L : 0.5;
         double upper = xNorm <= 0.5 ? hS : hS * (1.0 + 0.4 * (xNorm - 0.5));
-        double half = T + upper;
+        double areaICeiling = T + upper;
 
         // Only the face normal is used here.
         FaceProportionsM(ro, scale, out _, out _, out double nz);
         bool onHorizontal = Math.Abs(nz) >= 0.71;   // deck / coaming — normal mostly ±z
         double D = GetD(proj?["vessel"]?["D"], 0);
-        bool aboveDeck = D > 0 && hiScale > D - 0.01;
+        bool aboveDeck = D > 0 && z > D - 0.01;
 
         if (onHorizontal) { why = $"near-horizontal (|n·z| = {Math.Abs(nz):0.00}) — walking surface"; return "area_2a"; }
-        if (aboveDeck) { why = $"above the deck line (z {hiScale:0.###} m > D {D:0.###} m) — " +
+        if (aboveDeck) { why = $"above the deck line (z {z:0.###} m > D {D:0.###} m) — " +
             "superstructure, so Area III rather than a hull area"; return "area_3"; }
-        if (hiScale <= T + 0.01) { why = $"below the waterline (z {hiScale:0.###} ≤ T {T:0.###} m) — OUTSIDE " +
+        if (z <= T + 0.01) { why = $"below the waterline (z {z:0.###} ≤ T {T:0.###} m) — OUTSIDE " +
             "the scope of ISO 12216"; return "area_2b"; }
-        if (hiScale <= half) { string b = $"hull side, z {hiScale:0.###} m ≤ Area I ceiling {half:0.###} m " +
+        if (z <= areaICeiling) { string b = $"hull side, z {z:0.###} m ≤ Area I ceiling {areaICeiling:0.###} m " +
             $"(T + h_S, h_S = L_H/{(sail && !multihull ? 12 : 17)} = {hS:0.###} m";
             String biasNote = xNorm > 0.5 ? $", ×{1.0 + 0.4 * (xNorm - 0.5):0.00} at x/L {xNorm:0.##})" : ")";
             why = b + biasNote;
             return "area_1"; }
-        why = $"hull side above the Area I ceiling {half:0.###} m";
+        why = $"hull side above the Area I ceiling {areaICeiling:0.###} m";
         return "area_2b";
     }
 
