@@ -51,10 +51,10 @@ internal static class GlazingDrawing
             string name = Str(glz[idx]?["name"]);
             RhinoObject? obj = FindLinked(doc, name);
             if (obj is null) { missing.Add(string.IsNullOrEmpty(name) ? "#" + (idx + 1) : name); continue; }
-            var out0 = Outline(obj.Geometry);
-            if (out0.Count == 0) { missing.Add(name); continue; }
-            BoundingBox bb = BBox(out0);
-            var w = new Win { No = idx + 1, Name = name, World = out0 };
+            var outline = Outline(obj.Geometry);
+            if (outline.Count == 0) { missing.Add(name); continue; }
+            BoundingBox bb = BBox(outline);
+            var w = new Win { No = idx + 1, Name = name, World = outline };
             w.View = Classify(AxisWeights(obj.Geometry, bb), bb.Center, midX);
             wins.Add(w);
         }
