@@ -883,15 +883,15 @@ public class ElementDialog : Dialog<bool>
         var dlg = new ProfileDialog(_proj, _tp.Value);
         bool ok;
         try { ok = dlg.ShowModal(this); } catch { ok = false; }
-        if (!ok || dlg.Result == null) return;
+        if (!ok || dlg.Profile == null) return;
         var profiles = _proj["profiles"] as JsonArray;
         if (profiles == null)
         {
             profiles = new JsonArray();
             _proj.AsObject()["profiles"] = profiles;
         }
-        profiles.Add(dlg.Result);
-        string name = dlg.Result["name"]?.ToString() ?? "";
+        profiles.Add(dlg.Profile);
+        string name = dlg.Profile["name"]?.ToString() ?? "";
         _prof.Items.Add(name);
         _suspend = true;
         _prof.SelectedIndex = _prof.Items.Count - 1;

@@ -11,7 +11,7 @@ namespace CyroNia;
 public class ProfileDialog : Dialog<bool>
 {
     private static readonly string[] Types = { "flatbar", "tee", "angle", "bulb" };
-    public JsonObject Result { get; private set; }
+    public JsonObject Profile { get; private set; }
 
     private readonly TextBox _name = new();
     private readonly DropDown _type = new();
@@ -58,7 +58,7 @@ public class ProfileDialog : Dialog<bool>
             if (name.Length == 0) name = AutoName();
             if (Exists(proj, name))   { MessageBox.Show(this, $"A profile called \"{name}\" already exists in this project. Give it a different name.", "Name in use", MessageBoxType.Warning); return; }
             if (_hw.Value <= 0 || _tw.Value <= 0) { MessageBox.Show(this, "A profile needs a web: enter a web height and thickness.", "Incomplete profile", MessageBoxType.Warning); return; }
-            Result = new JsonObject {
+            Profile = new JsonObject {
                 ["name"] = name, ["type"] = _type.Items[_type.SelectedIndex].Text,
                 ["hw"] = Math.Round(_hw.Value, 2), ["tw"] = Math.Round(_tw.Value, 2),
                 ["bf"] = Math.Round(_bf.Value, 2), ["tf"] = Math.Round(_tf.Value, 2),
