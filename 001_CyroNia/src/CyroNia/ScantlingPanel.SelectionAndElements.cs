@@ -285,7 +285,7 @@ namespace CyroNia
         private static void ClearNscant(RhinoObject ro)
         {
             if (ro == null) return;
-            foreach (var f in _NSCANT) ro.Attributes.SetUserString("nscant_" + f.Item2, null);
+            foreach (var f in _NSCANT) ro.Attributes.SetUserString("nscant_" + f.ut, null);
         }
 
         private static bool Confirm(string question) =>
